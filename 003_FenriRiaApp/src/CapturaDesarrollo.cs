@@ -42,7 +42,7 @@ internal static class CapturaDesarrollo
         }
         else if (pantalla == "dialogo-contrasena")
         {
-            var ventana = new DialogoTexto("Contraseña de Lucía", "Contraseña", null, secreto: true) { Owner = principal }.ConAyuda("Es la contraseña de ayuda que aparece en esa computadora, en «Permite que te ayuden», o una de sus contraseñas adicionales. Viaja cifrada de punta a punta.").ConBoton("Conectar");
+            var ventana = new DialogoTexto("Contraseña de Lucía", "Contraseña", null, contrasena: true) { Owner = principal }.ConAyuda("Es la contraseña de ayuda que aparece en esa computadora, en «Permite que te ayuden», o una de sus contraseñas adicionales. Viaja cifrada de punta a punta.").ConBoton("Conectar");
             ventana.Show();
             pagina = ventana;
             await Task.Delay(1000);
@@ -101,7 +101,7 @@ internal static class CapturaDesarrollo
         {
             App.Servicios.GetRequiredService<ShellViewModel>();
             var ventana = new PropiedadesWindow(new PropiedadesViewModel(
-                new EquipoVista(new EntradaLibretaDto(1, "165095546", "developer-web", 1, "Casa", null, true, DateTimeOffset.Now, "developer-web", "Windows 11 Pro", 2, 0)),
+                new EquipoVista(new EntradaLibretaDto(1, "165095546", "developer-web", 1, "Casa", null, true, DateTimeOffset.Now, "developer-web", "Windows 11 Pro", 2, 0, false)),
                 new[] { new GrupoDto(1, "Casa"), new GrupoDto(2, "Tienda A") },
                 App.Servicios.GetRequiredService<ApiCuentas>(),
                 App.Servicios.GetRequiredService<SesionApp>())
@@ -119,9 +119,9 @@ internal static class CapturaDesarrollo
             var ahora = DateTimeOffset.Now;
             shell.Libreta.CargarDemo(new List<EntradaLibretaDto>
             {
-                new(1, "165095546", "developer-web", 1, "Casa", null, true, ahora, "developer-web", "Windows 11 Pro", 2, 0),
-                new(2, "165328826", "Equipo 2 – Prueba", 1, "Casa", null, true, ahora, "desktop-demo01", "Windows 11 Pro", 2, 1),
-                new(3, "100200300", "Caja 1", 2, "Tienda A", null, false, ahora.AddHours(-2), "caja-01", "Windows 10", 1, 0),
+                new(1, "165095546", "developer-web", 1, "Casa", null, true, ahora, "developer-web", "Windows 11 Pro", 2, 0, false),
+                new(2, "165328826", "Equipo 2 – Prueba", 1, "Casa", null, true, ahora, "desktop-demo01", "Windows 11 Pro", 2, 1, false),
+                new(3, "100200300", "Caja 1", 2, "Tienda A", null, false, ahora.AddHours(-2), "caja-01", "Windows 10", 1, 0, false),
             }, new List<GrupoDto> { new(1, "Casa"), new(2, "Tienda A"), new(3, "Oficina") });
             // Folding one group shows a collapsed group next to expanded ones in the same capture.
             foreach (var g in shell.Libreta.Grupos.Where(g => g.Nombre == "Tienda A"))

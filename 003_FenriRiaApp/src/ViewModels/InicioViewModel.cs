@@ -70,7 +70,7 @@ public partial class InicioViewModel : ObservableObject
     /// <summary>Se llama al <b>iniciar sesión</b>: protege la contraseña de ayuda en la bóveda y vuelve a leerla.</summary>
     public async Task AlIniciarSesion()
     {
-        var error = await _boveda.Proteger(conReinicio: false);
+        var error = await _boveda.Proteger(forzar: false);
         if (error is not null)
         {
             Aviso = error;
@@ -96,7 +96,7 @@ public partial class InicioViewModel : ObservableObject
         _reintento.Tick += async (_, _) =>
         {
             intentos++;
-            var error = await _boveda.Proteger(conReinicio: false);
+            var error = await _boveda.Proteger(forzar: false);
             var siReintentes = error?.StartsWith("No se pudo guardar en la bóveda") == true;
             // Retrying stops on success, on any error other than the vault-save failure, or after
             // 20 ticks (about 20 minutes).
@@ -216,7 +216,7 @@ public partial class InicioViewModel : ObservableObject
                 return;
             }
             // Con sesión, la nueva se protege en la bóveda.
-            var aviso = await _boveda.Proteger(conReinicio: true);
+            var aviso = await _boveda.Proteger(forzar: true);
             Aviso = aviso ?? "Inicia sesión para generar una contraseña nueva (queda guardada en tu bóveda).";
             await CargarContrasena();
             MostrarContrasena = true;
@@ -246,7 +246,7 @@ public partial class InicioViewModel : ObservableObject
         Aviso = "Contraseña nueva aplicada (la anterior ya no funciona). Conexiones sin uso se cortan a los 10 min.";
 
         // Se deja lista también la copia protegida en la bóveda.
-        var fallo = await _boveda.Proteger(conReinicio: true);
+        var fallo = await _boveda.Proteger(forzar: true);
         // The new password is already active, so a vault failure only extends the success message.
         if (fallo is not null) Aviso = $"Contraseña nueva aplicada. {fallo}";
     }

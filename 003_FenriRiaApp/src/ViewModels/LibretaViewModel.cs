@@ -504,7 +504,7 @@ public partial class LibretaViewModel : ObservableObject
         {
             // Spaces are removed from the stored id. An empty alias falls back to the id as typed,
             // so "123 456" is stored as "123456" with alias "123 456".
-            await api.AgregarALibreta(d.Item1.Replace(" ", ""), string.IsNullOrWhiteSpace(d.Item2) ? d.Item1 : d.Item2);
+            await api.AgregarALibreta(d.Item1.Replace(" ", ""), string.IsNullOrWhiteSpace(d.Item2) ? d.Item1 : d.Item2, null);
             await Cargar();
             Aviso = "Equipo agregado.";
         }

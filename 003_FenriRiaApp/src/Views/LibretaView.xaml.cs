@@ -33,8 +33,8 @@ public partial class LibretaView : System.Windows.Controls.UserControl
         // Approval runs only after the user confirms that the Huella code matches the one shown on
         // that computer.
         if (DialogoConfirmar.Preguntar(Window.GetWindow(this), $"¿Aprobar la computadora «{d.Nombre}»?", "Compara este código con el que aparece en esa computadora. Deben ser exactamente iguales.",
-            accion: "Sí, son iguales: aprobar", variante: false,
-            codigo: d.Huella, detalle: "Si no coincide, no la apruebes: alguien podría estar intentando agregar una computadora ajena a tu cuenta."))
+            accion: "Sí, son iguales: aprobar", peligro: false,
+            codigo: d.Huella, nota: "Si no coincide, no la apruebes: alguien podría estar intentando agregar una computadora ajena a tu cuenta."))
             await Vm.AprobarCommand.ExecuteAsync(d);
     }
 

@@ -29,7 +29,7 @@ public partial class MiCuentaView : UserControl
                 return dlg.ShowDialog() == true ? dlg.Valor1 : null;
             };
             vm.Confirmar = (titulo, cuerpo, accion) =>
-                DialogoConfirmar.Preguntar(System.Windows.Window.GetWindow(this), titulo, cuerpo, accion, variante: true);
+                DialogoConfirmar.Preguntar(System.Windows.Window.GetWindow(this), titulo, cuerpo, accion, peligro: true);
         };
     }
 }

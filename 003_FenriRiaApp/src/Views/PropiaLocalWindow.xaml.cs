@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using FenriRia.App.Servicios;
 using FenriRia.Cripto;
-using FenriRia.Cripto.CanalAgente;
+using static FenriRia.Cripto.CanalAgente;
 
 namespace FenriRia.App.Views;
 
@@ -39,7 +39,7 @@ public partial class PropiaLocalWindow : Window
         Loaded += async (_, _) =>
         {
             var datos = await _agente.Pedir(
-                new Peticion("estado"), milisegundos: 1500);
+                new Peticion("estado"), esperaMs: 1500);
             Mostrar(datos);
             TxtNombre.Focus();
         };
@@ -98,9 +98,9 @@ public partial class PropiaLocalWindow : Window
         // password twice.
         BtnAgregar.IsEnabled = false;
         var r = await _agente.Pedir(
-            new Peticion("agregar-contrasena", Contrasena: nueva,
-                                               Texto: TxtNombre.Text.Trim()),
-            milisegundos: 5000);
+            new Peticion("agregar-contrasena", Propia: nueva,
+                                               Nombre: TxtNombre.Text.Trim()),
+            esperaMs: 5000);
         // The password fields are cleared whether the request worked or not, while the name is
         // kept so a failed attempt can be retried.
         PbNueva.Password = PbConfirmar.Password = "";
@@ -127,11 +127,11 @@ public partial class PropiaLocalWindow : Window
         if (!DialogoConfirmar.Preguntar(
                 this, $"¿Eliminar la contraseña «{nombre}»?",
                 "Ya no se podrá entrar a este equipo escribiéndola.",
-                accion: "Eliminar", peligroso: true)) return;
+                accion: "Eliminar", peligro: true)) return;
 
         TxtAviso.Text = "";
         var r = await _agente.Pedir(
-            new Peticion("quitar-contrasena", Texto: nombre), milisegundos: 5000);
+            new Peticion("quitar-contrasena", Nombre: nombre), esperaMs: 5000);
         if (r?.Ok != true)
         {
             TxtAviso.Text = r?.Error ?? "El servicio de FenriRia no responde en este equipo.";

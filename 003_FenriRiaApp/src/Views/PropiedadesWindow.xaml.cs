@@ -18,7 +18,7 @@ public partial class PropiedadesWindow : Window
         // Las dos confirmaciones (quitar la máquina y apagar su contraseña propia)
         // salen por el mismo diálogo de la app.
         vm.Confirmar = (titulo, cuerpo, accion) => DialogoConfirmar.Preguntar(
-            this, titulo, cuerpo, accion, peligroso: true);
+            this, titulo, cuerpo, accion, peligro: true);
         // Once the machine is removed, this window has nothing left to edit, so it closes.
         vm.Quitado += Close;
 

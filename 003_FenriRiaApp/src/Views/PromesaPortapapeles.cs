@@ -1,7 +1,5 @@
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
-using System.Text;
 using DataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 
 namespace FenriRia.App.Views;
@@ -43,33 +41,7 @@ public sealed class PromesaPortapapeles : DataObject, IDisposable
     }
 
     /// <summary>La carpeta que muestra una ventana del Explorador, o la del escritorio; si no, null.</summary>
-    public static string? CarpetaDe(nint ventana)
-    {
-        if (ventana == 0) return null;
-        var clase = new StringBuilder(256);
-        GetClassName(ventana, clase, clase.Capacity);
-        if (clase.ToString() is "Progman" or "WorkerW")
-            return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-        if (Type.GetTypeFromProgID("Shell.Application") is not { } tipo) return null;
-        dynamic shell = Activator.CreateInstance(tipo)!;
-        try
-        {
-            dynamic ventanas = shell.Windows();
-            for (int i = 0; i < (int)ventanas.Count; i++)
-            {
-                try
-                {
-                    dynamic? w = ventanas.Item(i);
-                    if (w is null || (nint)(long)w.HWND != ventana) continue;
-                    string? ruta = w.Document.Folder.Self.Path;
-                    return !string.IsNullOrEmpty(ruta) && Directory.Exists(ruta) ? ruta : null;
-                }
-                catch (Exception e) when (e is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
-            }
-        }
-        finally { Marshal.ReleaseComObject(shell); }
-        return null;
-    }
+    public static string? CarpetaDe(nint ventana) => FenriRia.Cripto.VentanaExplorador.Carpeta(ventana);
 
     // ----- IDataObject: solo la lista de archivos, y solo cuando alguien pega -----
 
@@ -154,5 +126,4 @@ public sealed class PromesaPortapapeles : DataObject, IDisposable
     [DllImport("ole32.dll")] private static extern int OleSetClipboard(DataObject? datos);
     [DllImport("ole32.dll")] private static extern int OleIsCurrentClipboard(DataObject datos);
     [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(nint ventana, StringBuilder clase, int largo);
 }

@@ -355,20 +355,7 @@ public sealed class VisorMotor : Border
     }
 
     /// <summary>Registro del visor, en su propio archivo; al pasar de 1 MB se rota.</summary>
-    private void Registro(string texto)
-    {
-        try
-        {
-            var ruta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenriRia", "visor.log");
-            Directory.CreateDirectory(Path.GetDirectoryName(ruta)!);
-            // Rotates past 1 MiB and keeps a single older file, visor.1.log, replacing the
-            // previous one.
-            if (File.Exists(ruta) && new FileInfo(ruta).Length > 1048576)
-                File.Move(ruta, Path.ChangeExtension(ruta, ".1.log"), true);
-            File.AppendAllText(ruta, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{Alias}] {texto}{Environment.NewLine}");
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-    }
+    private void Registro(string texto) => Servicios.Registro.Escribir($"[{Alias}] {texto}", "visor.log");
 
     private void PonerEstado(string texto)
     {

@@ -26,35 +26,7 @@ public static class CarpetaEnPunto
         return archivos.Count == 0 ? null : string.Join("\n", archivos.Cast<string>());
     }
 
-    static string? CarpetaDe(nint ventana)
-    {
-        if (ventana == 0) return null;
-        var clase = new StringBuilder(256);
-        GetClassName(ventana, clase, clase.Capacity);
-        // El escritorio lo dibujan Progman o WorkerW.
-        if (clase.ToString() is "Progman" or "WorkerW")
-            return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-
-        if (Type.GetTypeFromProgID("Shell.Application") is not { } tipo) return null;
-        dynamic shell = Activator.CreateInstance(tipo)!;
-        try
-        {
-            dynamic ventanas = shell.Windows();
-            for (int i = 0; i < (int)ventanas.Count; i++)
-            {
-                try
-                {
-                    dynamic? w = ventanas.Item(i);
-                    if (w is null || (nint)(long)w.HWND != ventana) continue;
-                    string? ruta = w.Document.Folder.Self.Path;
-                    return !string.IsNullOrEmpty(ruta) && Directory.Exists(ruta) ? ruta : null;
-                }
-                catch (Exception e) when (e is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
-            }
-        }
-        finally { Marshal.ReleaseComObject(shell); }
-        return null;
-    }
+    static string? CarpetaDe(nint ventana) => FenriRia.Cripto.VentanaExplorador.Carpeta(ventana);
 
     /// <summary>Desde el servicio: la carpeta en ese punto, preguntada en la sesión del usuario del token.</summary>
     public static string? Preguntar(SafeAccessTokenHandle token, int x, int y) => Preguntar(token, $"--carpeta-en {x} {y}");
@@ -169,7 +141,6 @@ public static class CarpetaEnPunto
     [DllImport("user32.dll")] static extern nint WindowFromPoint(PUNTO punto);
     [DllImport("user32.dll")] static extern nint GetAncestor(nint ventana, uint bandera);
     [DllImport("user32.dll")] static extern nint GetForegroundWindow();
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(nint ventana, StringBuilder clase, int largo);
     [DllImport("kernel32.dll")] static extern uint WTSGetActiveConsoleSessionId();
     [DllImport("wtsapi32.dll", SetLastError = true)] static extern bool WTSQueryUserToken(uint sesion, out nint token);
     [DllImport("userenv.dll", SetLastError = true)] static extern bool CreateEnvironmentBlock(out nint entorno, nint token, bool heredar);

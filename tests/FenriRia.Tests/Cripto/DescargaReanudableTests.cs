@@ -11,6 +11,8 @@ public sealed class DescargaReanudableTests : IDisposable
     readonly List<string?> _rangos = [];
     readonly string _destino = Path.GetTempFileName();
     readonly Uri _url;
+    // Cómo falla el servidor: sin rangos (siempre 200 con todo) o cortando la primera respuesta a la mitad.
+    bool _sinRangos, _cortarPrimera;
 
     public DescargaReanudableTests()
     {
@@ -33,9 +35,17 @@ public sealed class DescargaReanudableTests : IDisposable
             try { c = await _servidor.GetContextAsync(); } catch (Exception) { return; }
             string? rango = c.Request.Headers["Range"];
             lock (_rangos) _rangos.Add(rango);
-            int desde = rango is null ? 0 : int.Parse(rango["bytes=".Length..].TrimEnd('-'));
-            if (rango is not null) c.Response.StatusCode = 206;
+            int desde = rango is null || _sinRangos ? 0 : int.Parse(rango["bytes=".Length..].TrimEnd('-'));
+            if (desde > 0) c.Response.StatusCode = 206;
             c.Response.ContentLength64 = _contenido.Length - desde;
+            if (_cortarPrimera)
+            {
+                _cortarPrimera = false;
+                await c.Response.OutputStream.WriteAsync(_contenido.AsMemory(0, 80_000));
+                await c.Response.OutputStream.FlushAsync();
+                c.Response.Abort();
+                continue;
+            }
             await c.Response.OutputStream.WriteAsync(_contenido.AsMemory(desde));
             c.Response.Close();
         }
@@ -63,6 +73,40 @@ public sealed class DescargaReanudableTests : IDisposable
         Assert.Equal(_contenido, await File.ReadAllBytesAsync(_destino));
         Assert.Equal(["bytes=50000-"], _rangos);
         Assert.Equal((_contenido.Length, _contenido.Length), avances[^1]);
+    }
+
+    [Fact]
+    public async Task SiElServidorContesta200EmpiezaDeCero()
+    {
+        _sinRangos = true;
+        await File.WriteAllBytesAsync(_destino, _contenido[..50_000]);
+
+        await DescargaReanudable.Descargar(_url, _destino, CancellationToken.None);
+
+        Assert.Equal(_contenido, await File.ReadAllBytesAsync(_destino));
+    }
+
+    [Fact]
+    public async Task TrasUnCorteReintentaDesdeDondeQuedoElArchivo()
+    {
+        _cortarPrimera = true;
+        File.Delete(_destino);
+
+        await DescargaReanudable.Descargar(_url, _destino, CancellationToken.None);
+
+        Assert.Equal(_contenido, await File.ReadAllBytesAsync(_destino));
+        Assert.Null(_rangos[0]);
+        Assert.StartsWith("bytes=", _rangos[1]);
+        Assert.NotEqual("bytes=0-", _rangos[1]);
+    }
+
+    [Fact]
+    public async Task SinMasIntentosLanza()
+    {
+        _cortarPrimera = true;
+        File.Delete(_destino);
+
+        await Assert.ThrowsAnyAsync<IOException>(() => DescargaReanudable.Descargar(_url, _destino, CancellationToken.None, null, 1));
     }
 
     sealed class Progreso(Action<(long, long?)> alAvanzar) : IProgress<(long Bajados, long? Total)>

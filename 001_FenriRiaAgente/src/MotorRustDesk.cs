@@ -25,10 +25,7 @@ public class MotorRustDesk
     public virtual async Task<string?> ObtenerId(CancellationToken ct)
     {
         var (codigo, salida) = await Ejecutar(ct, ["--get-id"]);
-        // The outer Trim drops the trailing newline so the last line is not empty, and the inner
-        // one removes a '\r'. Example: "aviso\r\n123456789\r\n" gives "123456789".
-        var id = salida.Trim().Split('\n').LastOrDefault()?.Trim();
-        return codigo == 0 && !string.IsNullOrEmpty(id) && id.All(char.IsLetterOrDigit) ? id : null;
+        return EquipoLocal.IdDeSalida(codigo, salida);
     }
 
     /// <summary>
@@ -149,12 +146,5 @@ public class MotorRustDesk
     }
 
     /// <summary>Cuatro grupos de cuatro letras y cifras sin caracteres ambiguos, unidos con guion.</summary>
-    public static string GenerarContrasena() =>
-        string.Join('-', Enumerable.Range(0, 4).Select(_ => new string(Enumerable.Range(0, 4)
-            .Select(_ => Caracteres[System.Security.Cryptography.RandomNumberGenerator.GetInt32(Caracteres.Length)]).ToArray())));
-
-    /// <summary>
-    /// 56 symbols, without I, O, l, o, 0 or 1.
-    /// </summary>
-    private const string Caracteres = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789";
+    public static string GenerarContrasena() => EquipoLocal.GenerarContrasena();
 }

@@ -50,21 +50,7 @@ public class NucleoAgente
     [DllImport("wtsapi32.dll")]
     private static extern void WTSFreeMemory(nint p);
 
-    private static string UuidMaquina()
-    {
-        try
-        {
-            using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var k = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-            return k?.GetValue("MachineGuid") is string g
-                ? Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(g))
-                : null;
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
+    private static string UuidMaquina() => EquipoLocal.Uuid();
 
     private async Task AutoRegistrar(string rid, CancellationToken ct)
     {

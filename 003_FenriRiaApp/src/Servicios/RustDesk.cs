@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using FenriRia.Cripto;
-using Microsoft.Win32;
 
 namespace FenriRia.App.Servicios;
 
@@ -28,28 +27,14 @@ public class RustDesk
     public async Task<string?> ObtenerId()
     {
         var (codigo, salida) = await Ejecutar("--get-id");
-        var id = salida.Trim().Split('\n').LastOrDefault()?.Trim();
-        return codigo == 0 && !string.IsNullOrEmpty(id) && id.All(char.IsLetterOrDigit) ? id : null;
+        return EquipoLocal.IdDeSalida(codigo, salida);
     }
 
     /// <summary>El mismo identificador de la máquina que el agente manda como uuid al registrarse.</summary>
-    public static string? Uuid()
-    {
-        try
-        {
-            using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var k = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-            return k?.GetValue("MachineGuid") is string g ? Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(g)) : null;
-        }
-        catch (Exception) { return null; }
-    }
+    public static string? Uuid() => EquipoLocal.Uuid();
 
-    /// <summary>Cuatro grupos de cuatro letras y cifras sin caracteres ambiguos, unidos con guion.</summary>
-    public static string GenerarContrasena() =>
-        string.Join('-', Enumerable.Range(0, 4).Select(_ => new string(Enumerable.Range(0, 4)
-            .Select(_ => Caracteres[System.Security.Cryptography.RandomNumberGenerator.GetInt32(Caracteres.Length)]).ToArray())));
-
-    private const string Caracteres = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789";
+    /// <summary>El formato de las contraseñas de ayuda del agente.</summary>
+    public static string GenerarContrasena() => EquipoLocal.GenerarContrasena();
 
     /// <summary>
     /// Fija la contraseña permanente relanzando esta app como administrador con <c>--configurar-rustdesk</c>.

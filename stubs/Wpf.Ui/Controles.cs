@@ -12,16 +12,14 @@ namespace Wpf.Ui.Controls
 {
     public enum ControlAppearance { Primary, Secondary, Transparent, Danger }
 
-    public enum WindowBackdropType { None, Auto, Mica, Acrylic, Tabbed }
+    public enum WindowBackdropType { Mica }
 
     /// <summary>Los símbolos que usa la app, con su glifo de Segoe Fluent Icons.</summary>
     public enum SymbolRegular
     {
-        Info24 = 0xE946, Warning24 = 0xE7BA, Dismiss24 = 0xE711, Delete24 = 0xE74D, Add24 = 0xE710, Search24 = 0xE721,
-        Edit24 = 0xE70F, Settings24 = 0xE713, History24 = 0xE81C, Person24 = 0xE77B, Book24 = 0xE82D, Desktop24 = 0xE7F4,
-        PlugConnected24 = 0xE703, Navigation24 = 0xE700, ChevronDown24 = 0xE70D, ChevronRight24 = 0xE76C, ArrowSync24 = 0xE895,
-        SignOut24 = 0xF3B1, ArrowDownload24 = 0xE896, Star24 = 0xE734, Folder24 = 0xE8B7, Share24 = 0xE72D, Eye24 = 0xE7B3,
-        Key24 = 0xE8D7, Copy24 = 0xE8C8, Power24 = 0xE7E8,
+        Info24 = 0xE946, Warning24 = 0xE7BA, Dismiss24 = 0xE711, Delete24 = 0xE74D, Settings24 = 0xE713, History24 = 0xE81C,
+        Person24 = 0xE77B, Book24 = 0xE82D, PlugConnected24 = 0xE703, Navigation24 = 0xE700, ArrowSync24 = 0xE895,
+        SignOut24 = 0xF3B1, Eye24 = 0xE7B3, Copy24 = 0xE8C8,
     }
 
     public class FluentWindow : Window
@@ -178,7 +176,7 @@ namespace Wpf.Ui.Appearance
 {
     using Wpf.Ui.Controls;
 
-    public enum ApplicationTheme { Unknown, Light, Dark, HighContrast }
+    public enum ApplicationTheme { Light, Dark }
 
     /// <summary>Pone en los recursos de la aplicación los pinceles claros u oscuros que usan las vistas.</summary>
     public static class ApplicationThemeManager

@@ -69,7 +69,7 @@ public class RustDesk
         ];
         foreach (var orden in ordenes)
         {
-            var (codigo, salida) = Ejecutar(orden).GetAwaiter().GetResult();
+            var (codigo, salida) = Task.Run(() => Ejecutar(orden)).GetAwaiter().GetResult();
             if (codigo != 0) return codigo;
             if (salida.Contains("required", StringComparison.OrdinalIgnoreCase)) return 1;
         }

@@ -120,7 +120,7 @@ public sealed class VentanaMotor : Window
         Title = "FenriRia · " + visor.Alias;
 
         VentanaCopia? copia = null;
-        visor.EstadoCambiado += () => Dispatcher.BeginInvoke(() => estado.Text = visor.Estado);
+        visor.EstadoCambiado += () => Dispatcher.BeginInvoke(() => estado.Text = visor.Estado + (visor.Pizarra ? " · Modo pizarra" : ""));
         visor.Terminada += () => Dispatcher.BeginInvoke(() => CerrarPestana(visor));
         visor.Notificar += texto => App.Servicios?.GetService<Bandeja>()?.Notificar(visor.Alias, texto);
         visor.Intercambio += (est, motivo) => Dispatcher.BeginInvoke(() =>
@@ -147,6 +147,7 @@ public sealed class VentanaMotor : Window
     {
         var raiz = new MenuItem { Header = "Sesión" };
         raiz.Items.Add(new MenuItem());
+        bool oculta = false;
         raiz.SubmenuOpened += (_, e) =>
         {
             if (e.OriginalSource != raiz) return;
@@ -168,6 +169,16 @@ public sealed class VentanaMotor : Window
             Opcion(raiz, "Enviar el portapapeles", visor.EnviarPortapapeles);
             Opcion(raiz, "Túneles…", () => new VentanaTunel(visor) { Owner = this }.Show());
             Opcion(raiz, "Información del equipo", () => visor.Orden("info"));
+            // Las teclas que esta computadora se queda: abajo en orden y arriba al revés.
+            var teclas = new MenuItem { Header = "Teclas" };
+            foreach (var (texto, vks) in new (string, int[])[] { ("Ctrl+Alt+Supr", [0x11, 0x12, 0x2E]), ("Windows", [0x5B]), ("Alt+Tab", [0x12, 0x09]), ("Impr Pant", [0x2C]) })
+                Opcion(teclas, texto, () =>
+                {
+                    foreach (var vk in vks) visor.Tecla(vk, true);
+                    foreach (var vk in Enumerable.Reverse(vks)) visor.Tecla(vk, false);
+                });
+            raiz.Items.Add(teclas);
+            Opcion(raiz, "Ocultar la imagen", () => visor.OcultarImagen(oculta = !oculta), oculta);
             raiz.Items.Add(new Separator());
             if (visor.Monitores.Count > 1)
                 raiz.Items.Add(Sub("Pantalla", visor.Monitores.Select(m => (m.N.ToString(), $"{m.N}: {m.Ancho} × {m.Alto}{(m.Principal ? " (principal)" : "")}")),
@@ -178,9 +189,10 @@ public sealed class VentanaMotor : Window
                 visor.ModoPortapapeles, "portapapeles"));
             Opcion(raiz, "Sonido", () => visor.Orden("audio", !visor.Audio), visor.Audio);
             Opcion(raiz, "Pantalla del equipo a oscuras", () => visor.Orden("pantalla-negra", !visor.PantallaNegra), visor.PantallaNegra);
-            raiz.Items.Add(new Separator());
+            if (visor.Intercambiado || !ModoIntercambio) raiz.Items.Add(new Separator());
             if (visor.Intercambiado) Opcion(raiz, "Recuperar el control", visor.RecuperarControl);
-            else Opcion(raiz, "Intercambiar el control", async () =>
+            // El proceso --visor-intercambio no tiene los servicios de la app con que se pide el intercambio.
+            else if (!ModoIntercambio) Opcion(raiz, "Intercambiar el control", async () =>
             {
                 if (await visor.IntercambiarControl() is { } error)
                     MessageBox.Show(this, error, "Intercambio de control", MessageBoxButton.OK, MessageBoxImage.Warning);

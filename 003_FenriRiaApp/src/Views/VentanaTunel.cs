@@ -26,6 +26,7 @@ public sealed class VentanaTunel : Window
         SizeToContent = SizeToContent.Height;
         ResizeMode = ResizeMode.NoResize;
         SetResourceReference(BackgroundProperty, "BravatorSuperficieBrush");
+        SetResourceReference(ForegroundProperty, "BravatorTextoBrush");
 
         var columnas = new GridView();
         foreach (var (titulo, campo) in new[] { ("Puerto local", nameof(Fila.PuertoLocal)), ("Destino", nameof(Fila.Destino)),

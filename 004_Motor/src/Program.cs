@@ -34,6 +34,7 @@ class Program
         if (args.Length > 0 && (args[0] == "--carpeta-en" || args[0] == "--carpeta-activa"
             || args[0] == "--portapapeles-archivos"))
         {
+            SetProcessDpiAwarenessContext(new IntPtr(-4)); // Per-monitor: los puntos llegan en píxeles reales de la pantalla.
             (int, int)? enPunto = args[0] == "--carpeta-en" && args.Length > 2
                 && int.TryParse(args[1], out int x) && int.TryParse(args[2], out int y)
                 ? (x, y) : null;

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace FenriRia.Tests.Agente;
 
+[Collection(nameof(MotorBravator))]
 public class NucleoAgenteTests
 {
     readonly AlmacenEnMemoria _almacen = new();
@@ -14,6 +15,8 @@ public class NucleoAgenteTests
     readonly ECDiffieHellman _computadoraDueno = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
     readonly Guid _dueno = Guid.NewGuid();
     int _versionServidor = 2;
+    bool _aceptaSecreto;
+    (int Version, byte[] Cifrado)? _subido;
 
     NucleoAgente Nucleo() => new(_almacen, _motor, ServidorDePrueba.Cliente(Responder), new InterruptorMotor(), NullLogger<NucleoAgente>.Instance);
 
@@ -22,8 +25,15 @@ public class NucleoAgenteTests
         "/v1/equipos/123456789/estado" => (HttpStatusCode.OK, new { esDueno = true, version = 2 }),
         "/v1/dispositivos" => (HttpStatusCode.OK, new[] { new { id = _dueno, estado = "Aprobado", publicaCifrado = _computadoraDueno.ExportSubjectPublicKeyInfo() } }),
         "/v1/agente/estado" => (HttpStatusCode.OK, new { version = _versionServidor, modo = 0, rotacionPendiente = false }),
+        "/v1/agente/secreto" => Subir(JsonDocument.Parse(cuerpo).RootElement),
         _ => (HttpStatusCode.NotFound, null),
     };
+
+    (HttpStatusCode, object?) Subir(JsonElement json)
+    {
+        _subido = (json.GetProperty("version").GetInt32(), json.GetProperty("cifrado").GetBytesFromBase64());
+        return _aceptaSecreto ? (HttpStatusCode.NoContent, null) : (HttpStatusCode.BadRequest, new { error = "Rechazada" });
+    }
 
     Task<CanalAgente.Respuesta> Pedir(string op, string? nombre = null, string? propia = null, bool admin = true) =>
         Nucleo().Atender(new CanalAgente.Peticion(op, Nombre: nombre, Propia: propia), CancellationToken.None, admin);
@@ -104,6 +114,41 @@ public class NucleoAgenteTests
         var conDueno = await Pedir("rotar-contrasena");
         Assert.False(conDueno.Ok);
         Assert.Equal(r.Contrasena, _almacen.Leer().Contrasena);
+    }
+
+    [Fact]
+    public async Task ElCambioDiarioSinDuenoReemplazaSoloUnaContrasenaDeMasDeUnDia()
+    {
+        Guardar(new("123456789", "Ayuda-1", null, 0, Rotada: DateTimeOffset.UtcNow.AddHours(-23)));
+        await Nucleo().RotarSiToca(CancellationToken.None);
+        Assert.Equal("Ayuda-1", _almacen.Leer().Contrasena);
+        Assert.Empty(_motor.Aplicadas);
+
+        Guardar(_almacen.Leer() with { Rotada = DateTimeOffset.UtcNow.AddHours(-25) });
+        await Nucleo().RotarSiToca(CancellationToken.None);
+        var nueva = _almacen.Leer().Contrasena;
+        Assert.NotEqual("Ayuda-1", nueva);
+        Assert.Equal([nueva!], _motor.Aplicadas);
+    }
+
+    [Fact]
+    public async Task ElCambioDiarioConDuenoSubeLaSiguienteVersionYSoloLaAdoptaSiElServidorLaAcepta()
+    {
+        var llave = Boveda.NuevaLlaveEquipo();
+        Guardar(new("123456789", "Ayuda-1", llave, 2, Rotada: DateTimeOffset.UtcNow.AddHours(-25)));
+
+        await Nucleo().RotarSiToca(CancellationToken.None);
+        Assert.Equal(3, _subido?.Version);
+        Assert.Equal(("Ayuda-1", 2), (_almacen.Leer().Contrasena, _almacen.Leer().Version));
+        Assert.Empty(_motor.Aplicadas);
+
+        _aceptaSecreto = true;
+        Guardar(_almacen.Leer() with { Rotada = DateTimeOffset.UtcNow.AddHours(-25) });
+        await Nucleo().RotarSiToca(CancellationToken.None);
+        var e = _almacen.Leer();
+        Assert.Equal(3, e.Version);
+        Assert.Equal(Boveda.DescifrarSecreto(_subido!.Value.Cifrado, llave, "123456789", 3), e.Contrasena);
+        Assert.Equal([e.Contrasena!], _motor.Aplicadas);
     }
 
     [Fact]

@@ -61,3 +61,13 @@ sealed class ServidorDePrueba(Func<HttpRequestMessage, string, (HttpStatusCode, 
         new(new OpcionesAgente(), reloj ?? TimeProvider.System,
             new HttpClient(new ServidorDePrueba(responder)) { BaseAddress = new Uri("https://cuentas.prueba") });
 }
+
+/// <summary>Un guion de shell que hace de ejecutable: lo escribe y lo deja ejecutable.</summary>
+static class Guion
+{
+    public static void Escribir(string ruta, string cuerpo)
+    {
+        File.WriteAllText(ruta, "#!/bin/sh\n" + cuerpo + "\n");
+        File.SetUnixFileMode(ruta, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+}

@@ -14,8 +14,7 @@ public class MotorBravatorTests
         var arranques = Path.Combine(carpeta, "arranques");
         var motor = Path.Combine(carpeta, "motor");
         // La primera vez sale enseguida; la segunda se queda corriendo.
-        File.WriteAllText(motor, $"#!/bin/sh\necho $$ >> '{arranques}'\n[ $(wc -l < '{arranques}') -gt 1 ] && exec sleep 60\n");
-        File.SetUnixFileMode(motor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Guion.Escribir(motor, $"echo $$ >> '{arranques}'\n[ $(wc -l < '{arranques}') -gt 1 ] && exec sleep 60");
         var interruptor = new InterruptorMotor { Servidor = true };
         using var supervisor = new MotorBravator(new OpcionesAgente { MotorRuta = motor }, interruptor, NullLogger<MotorBravator>.Instance);
 
@@ -36,6 +35,7 @@ public class MotorBravatorTests
             await sinMotor.StartAsync(CancellationToken.None);
             Assert.True(await Esperar(() => { try { return !MotorBravator.HaySesiones; } catch (PlatformNotSupportedException) { return false; } }));
             await sinMotor.StopAsync(CancellationToken.None);
+            Directory.Delete(carpeta, true);
         }
     }
 

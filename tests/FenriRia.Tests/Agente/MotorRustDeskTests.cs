@@ -7,13 +7,12 @@ namespace FenriRia.Tests.Agente;
 public sealed class MotorRustDeskTests : IDisposable
 {
     readonly string _carpeta = Directory.CreateTempSubdirectory().FullName;
-    string Guion => Path.Combine(_carpeta, "motor");
+    string Ruta => Path.Combine(_carpeta, "motor");
 
     MotorRustDesk Motor(string cuerpo)
     {
-        File.WriteAllText(Guion, "#!/bin/sh\necho \"$@\" >> \"$0.log\"\n" + cuerpo + "\n");
-        File.SetUnixFileMode(Guion, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return new MotorRustDesk(new OpcionesAgente { RutaRustDesk = Guion, CierreInactividadMin = 15 }, NullLogger<MotorRustDesk>.Instance);
+        Guion.Escribir(Ruta, "echo \"$@\" >> \"$0.log\"\n" + cuerpo);
+        return new MotorRustDesk(new OpcionesAgente { RutaRustDesk = Ruta, CierreInactividadMin = 15 }, NullLogger<MotorRustDesk>.Instance);
     }
 
     [Fact]
@@ -32,14 +31,14 @@ public sealed class MotorRustDeskTests : IDisposable
         Assert.False(await motor.Aplicar("Clave-1234", CancellationToken.None));
 
         Assert.Equal(["--password Clave-1234", "--option verification-method use-permanent-password",
-            "--option allow-auto-disconnect Y"], File.ReadAllLines(Guion + ".log"));
+            "--option allow-auto-disconnect Y"], File.ReadAllLines(Ruta + ".log"));
     }
 
     [Fact]
     public async Task AplicarPasaTodasLasOrdenesSiElMotorLasAcepta()
     {
         Assert.True(await Motor("exit 0").Aplicar("Clave-1234", CancellationToken.None));
-        Assert.Equal("--option auto-disconnect-timeout 15", File.ReadAllLines(Guion + ".log")[^1]);
+        Assert.Equal("--option auto-disconnect-timeout 15", File.ReadAllLines(Ruta + ".log")[^1]);
     }
 
     public void Dispose() => Directory.Delete(_carpeta, true);

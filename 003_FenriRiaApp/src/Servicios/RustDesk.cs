@@ -41,17 +41,24 @@ public class RustDesk
     /// Falso si se negó el permiso o el motor no aceptó alguna orden.
     /// </summary>
     public async Task<bool> FijarContrasenaPermanente(string contrasena)
+        => await ComoAdministrador("--configurar-rustdesk", contrasena, "10") == 0;
+
+    /// <summary>
+    /// Relanza esta app como administrador con esos argumentos y espera a que termine: su código de salida, -1 si no
+    /// arrancó, o null si se negó el permiso de administrador.
+    /// </summary>
+    public static async Task<int?> ComoAdministrador(params string[] args)
     {
         try
         {
             var psi = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas" };
-            foreach (var a in new[] { "--configurar-rustdesk", contrasena, "10" }) psi.ArgumentList.Add(a);
+            foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi);
-            if (p is null) return false;
+            if (p is null) return -1;
             await p.WaitForExitAsync();
-            return p.ExitCode == 0;
+            return p.ExitCode;
         }
-        catch (Win32Exception) { return false; }   // el permiso de administrador se canceló
+        catch (Win32Exception) { return null; }   // el permiso de administrador se canceló
     }
 
     /// <summary>

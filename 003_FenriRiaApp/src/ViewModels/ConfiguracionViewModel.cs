@@ -1,6 +1,4 @@
-using System.ComponentModel;
 using System.IO;
-using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FenriRia.App.Servicios;
@@ -65,12 +63,7 @@ public partial class ConfiguracionViewModel : ObservableObject
     [RelayCommand]
     private async Task AdministrarPropia()
     {
-        try
-        {
-            using var p = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--contrasena-propia") { UseShellExecute = true, Verb = "runas" });
-            if (p is not null) await p.WaitForExitAsync();
-        }
-        catch (Win32Exception) { Aviso = "Se canceló el permiso de administrador."; }
+        if (await RustDesk.ComoAdministrador("--contrasena-propia") is null) Aviso = "Se canceló el permiso de administrador.";
         await CargarPropia();
     }
 }

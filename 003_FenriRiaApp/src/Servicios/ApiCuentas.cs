@@ -110,10 +110,12 @@ public class ApiCuentas
     {
         var respuesta = await _http.PostAsJsonAsync("/v1/auth/reanudar", new { id, unix, firma });
         // 410 means the saved session can no longer be resumed, and is reported apart from a
-        // rejection. Any other status, success or not, is read as a RespuestaAuth. Network errors
-        // are not caught here, unlike in Auth.
+        // rejection. Any other status, success or not, is read as a RespuestaAuth; a body that is
+        // not JSON becomes an "error" answer, as in Auth. Network errors are not caught here,
+        // unlike in Auth.
         if (respuesta.StatusCode == HttpStatusCode.Gone) return (null, true);
-        return (await respuesta.Content.ReadFromJsonAsync<RespuestaAuth>(Json), false);
+        try { return (await respuesta.Content.ReadFromJsonAsync<RespuestaAuth>(Json), false); }
+        catch (JsonException) { return (new RespuestaAuth("error", null, null, null, null, null, null, "Respuesta inválida del servidor."), false); }
     }
 
     private async Task<RespuestaAuth> Auth(string ruta, object cuerpo)
@@ -135,6 +137,11 @@ public class ApiCuentas
             // Sign-in failures become an "error" answer instead of an exception. This includes the
             // 20-second client timeout, which surfaces as TaskCanceledException.
             return new RespuestaAuth("error", null, null, null, null, null, null, "No se pudo conectar con el servidor.");
+        }
+        catch (JsonException)
+        {
+            // An error page or an empty error body from a gateway is not a RespuestaAuth.
+            return new RespuestaAuth("error", null, null, null, null, null, null, "Respuesta inválida del servidor.");
         }
     }
 

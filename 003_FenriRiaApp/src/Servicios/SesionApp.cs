@@ -262,7 +262,7 @@ public class SesionApp
         // Sin red no cuenta como rechazo: la sesión guardada se conserva
         // para el siguiente intento.
         var (r, rechazada) = await _api.Reanudar(g.Id, unix, firma);
-        if (r.Paso == "listo")
+        if (r?.Paso == "listo")
         {
             // Success runs the full login path: user data, device check, timer and deliveries.
             await Iniciar(r);
@@ -272,7 +272,7 @@ public class SesionApp
         if (rechazada)
         {
             OlvidarSesionGuardada();
-            return (ResultadoDesbloqueo.Rechazada, r.Error);
+            return (ResultadoDesbloqueo.Rechazada, r?.Error);
         }
         // Neither accepted nor rejected: the saved session is kept for a later attempt.
         return (ResultadoDesbloqueo.SinRed, r.Error);

@@ -39,8 +39,8 @@ public sealed class TunelesLocales
 
     /// <summary>
     /// One accepted local socket. Abierta ends true when the remote opens its end, false if it
-    /// refuses or closes. Sigue holds one slot that a "pausa" takes, and Cerrada goes from 0 to 1
-    /// only once.
+    /// refuses or closes. Sigue holds one slot that a "pausa" takes while Pausada is 1, and Cerrada
+    /// goes from 0 to 1 only once.
     /// </summary>
     private sealed class Conexion
     {
@@ -51,6 +51,7 @@ public sealed class TunelesLocales
         public readonly SemaphoreSlim Sigue = new(1, 1);
         public readonly Channel<byte[]> Hacia = Channel.CreateUnbounded<byte[]>();
         public int Cerrada;
+        public int Pausada;
     }
 
     private Action<string, JsonNode?> envia;
@@ -267,14 +268,13 @@ public sealed class TunelesLocales
                 if (m["motivo"]?.GetValue<string>() is { Length: > 0 } why) Aviso?.Invoke(why);
                 break;
             case "pausa":
-                // Wait(0) takes the slot without blocking. The count check makes a repeated
-                // "pausa" harmless.
-                if (c.Sigue.CurrentCount > 0) c.Sigue.Wait(0);
+                // The flag makes a repeated "pausa" harmless. The slot is taken as soon as the read
+                // loop, which holds it for a moment on each chunk, lets it go.
+                if (Interlocked.Exchange(ref c.Pausada, 1) == 0) _ = c.Sigue.WaitAsync();
                 break;
             case "sigue":
-                // Releases only when the slot is taken, so the count never goes over its maximum
-                // of 1.
-                if (c.Sigue.CurrentCount == 0) c.Sigue.Release();
+                // Releases only what a "pausa" took, so the count never goes over its maximum of 1.
+                if (Interlocked.Exchange(ref c.Pausada, 0) == 1) c.Sigue.Release();
                 break;
         }
     }

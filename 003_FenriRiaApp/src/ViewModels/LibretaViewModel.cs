@@ -303,11 +303,12 @@ public partial class LibretaViewModel : ObservableObject
     [RelayCommand]
     private Task ConectarMotorVentana(EquipoVista? equipo) => AbrirMotor(equipo, ventanaNueva: true);
 
-    private async Task AbrirMotor(EquipoVista? equipo, bool ventanaNueva)
+    /// <summary>True when the viewer opened and connected.</summary>
+    private async Task<bool> AbrirMotor(EquipoVista? equipo, bool ventanaNueva)
     {
         equipo ??= Seleccionado;
-        if (equipo is null) return;
-        if (!equipo.MotorEnLinea) { Aviso = equipo.Alias + " no tiene el Motor Bravator encendido."; return; }
+        if (equipo is null) return false;
+        if (!equipo.MotorEnLinea) { Aviso = equipo.Alias + " no tiene el Motor Bravator encendido."; return false; }
 
         try
         {
@@ -325,7 +326,7 @@ public partial class LibretaViewModel : ObservableObject
                     .ConAyuda("Es la contraseña de ayuda que aparece en esa computadora, en «Permite que te ayuden», o una de sus contraseñas adicionales. Viaja cifrada de punta a punta. Si funciona, se guarda en tu bóveda y no te la volveremos a pedir.")
                     .ConBoton("Conectar");
                 // Cancelling or leaving the field empty clears the message and does not connect.
-                if (d.ShowDialog() != true || d.Valor1.Length == 0) { Aviso = null; return; }
+                if (d.ShowDialog() != true || d.Valor1.Length == 0) { Aviso = null; return false; }
                 contrasena = d.Valor1;
                 escribio = true;
             }
@@ -370,9 +371,11 @@ public partial class LibretaViewModel : ObservableObject
                 paso => Aviso = alias + ": " + paso);
             Aviso = error is null ? null
                   : "No se pudo conectar con " + alias + ": " + error;
+            return error is null;
         }
         catch (ErrorApi ex) { Aviso = ex.Message; }
         catch (CryptographicException) { Aviso = "No se pudo abrir la contraseña guardada en esta computadora."; }
+        return false;
     }
 
     /// <summary>
@@ -414,7 +417,8 @@ public partial class LibretaViewModel : ObservableObject
     private async Task TransferirArchivos(EquipoVista? equipo)
     {
         equipo ??= Seleccionado;
-        if (equipo is not null && equipo.MotorEnLinea) { await AbrirMotor(equipo, false); Aviso = "Para enviar o traer archivos usa el botón de carpeta del visor, o suelta los archivos sobre la imagen."; }
+        // The hint follows only a viewer that opened, so a failure or a cancel keeps its own message.
+        if (equipo is not null && equipo.MotorEnLinea) { if (await AbrirMotor(equipo, false)) Aviso = "Para enviar o traer archivos usa el botón de carpeta del visor, o suelta los archivos sobre la imagen."; }
         else await Abrir(equipo, archivos: true);
     }
 

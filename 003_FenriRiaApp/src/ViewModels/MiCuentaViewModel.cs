@@ -183,13 +183,17 @@ namespace FenriRia.App.ViewModels
             // An empty or unchanged name sends nothing.
             if (string.IsNullOrEmpty(nuevo) || nuevo == c.Nombre) return;
 
+            // Ejecutar clears Error, so the list is reloaded only after a success; a failure stays
+            // in view.
+            bool ok = false;
             await Ejecutar(async () =>
             {
                 await _api.RenombrarDispositivo(c.Datos.Id, nuevo);
+                ok = true;
                 Aviso = $"Ahora se llama \"{nuevo}\".";
             }, limpiarAviso: true);
             // Vuelve a pedir la lista para que se vea el nombre nuevo.
-            await Cargar();
+            if (ok) await Cargar();
         }
 
         [RelayCommand]
@@ -200,12 +204,14 @@ namespace FenriRia.App.ViewModels
                 "Ya no podrá abrir tus contraseñas guardadas ni conectarse sin contraseña. Las contraseñas de los equipos que pudo ver quedarán marcadas para cambiarse.",
                 "Revocar")) return;
 
+            bool ok = false;
             await Ejecutar(async () =>
             {
                 await _api.RevocarDispositivo(c.Datos.Id);
+                ok = true;
                 Aviso = $"Computadora {c.Nombre} revocada.";
             }, limpiarAviso: true);
-            await Cargar();
+            if (ok) await Cargar();
         }
 
         [RelayCommand]

@@ -892,8 +892,12 @@ public sealed class VisorMotor : Border
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or InvalidDataException or IOException) { }
         // A cancelled _fin means the window is closing, so nothing is reported. A socket that is
-        // no longer _senal has been replaced, and its close is ignored.
-        if (!_fin.IsCancellationRequested && ReferenceEquals(ws, _senal))     // la caída de una señal retirada no es de estas
+        // no longer _senal has been replaced, and its close is ignored. A socket that still is
+        // _senal is cleared, so the page's next "senal-abrir" opens a new one.
+        var propia = ReferenceEquals(ws, _senal);
+        if (propia) _senal = null;
+        ws.Dispose();
+        if (!_fin.IsCancellationRequested && propia)     // la caída de una señal retirada no es de estas
             Decir(new JsonObject { ["tipo"] = "senal-cerrada", ["codigo"] = codigo });
     }
 

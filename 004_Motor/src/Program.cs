@@ -73,9 +73,10 @@ class Program
         if (modoCaptura)
         {
             bool nuevo;
-            // The mutex is owned from creation. The Global\ prefix makes the name visible across
-            // every session, so a second "captura" process anywhere exits here.
-            unico = new Mutex(true, @"Global\FenriRiaMotorCaptura", out nuevo);
+            // The mutex is owned from creation. The Local\ prefix keeps the name within this
+            // session, so a second "captura" process in the same session exits here, and each
+            // signed-in session keeps its own.
+            unico = new Mutex(true, @"Local\FenriRiaMotorCaptura", out nuevo);
             if (!nuevo)
             {
                 Registro.Escribir("Ya hay un motor de captura corriendo en este escritorio; este proceso sale.");
@@ -118,6 +119,8 @@ class Program
         {
             // This also runs when the capture and volatile desktop modes return.
             FenriRia.Motor.LanzadorAgente.CerrarTodo();
+            // Keeps the capture mutex alive, and so owned, until the process ends.
+            GC.KeepAlive(unico);
             Registro.Escribir($"=== Motor {Version.Actual} cerrado (pid {Environment.ProcessId}) ===");
         }
     }

@@ -153,8 +153,11 @@ public static class Acciones
     }
 
     /// <summary>Valor de HKLM como texto, o null si no existe.</summary>
-    internal static string? LeerRegistro(string ruta, string valor) =>
-        Registry.LocalMachine.OpenSubKey(ruta)?.GetValue(valor)?.ToString();
+    internal static string? LeerRegistro(string ruta, string valor)
+    {
+        using var clave = Registry.LocalMachine.OpenSubKey(ruta);
+        return clave?.GetValue(valor)?.ToString();
+    }
 
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(IntPtr h);
@@ -174,8 +177,10 @@ public static class Acciones
     }
 
     /// <summary>
-    /// Holds exactly one privilege entry, matching PrivilegeCount = 1.
+    /// Holds exactly one privilege entry, matching PrivilegeCount = 1. Packed to 4 as the native
+    /// LUID is, so Luid sits at offset 4 and Attributes at 12.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TOKEN_PRIVILEGES
     {
         public uint PrivilegeCount;

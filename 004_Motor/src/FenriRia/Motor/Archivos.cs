@@ -723,6 +723,9 @@ string? Destino(string? carpetaPedida, (double X, double Y)? soltado)
             {
                 while (flujo.Read(buffer, 0, buffer.Length) is > 0 and var leido)
                 {
+                    // A cancel or a newer download stops this one before its next chunk, even
+                    // when the window never makes it wait.
+                    cancelar.Token.ThrowIfCancellationRequested();
                     // Flow control: the sender may run at most 4 MB (VentanaMax) ahead of the last
                     // cumulative count the viewer acknowledged. Each acknowledgement wakes one
                     // wait. If none arrives within 30 s, the transfer ends with TimeoutException.

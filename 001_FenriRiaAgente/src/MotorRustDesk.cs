@@ -139,10 +139,18 @@ public class MotorRustDesk
         using var fin = CancellationTokenSource.CreateLinkedTokenSource(ct);
         fin.CancelAfter(TimeSpan.FromSeconds(30));
         // The output is read to the end before waiting for exit, and both steps share one
-        // 30-second budget that also ends when the caller cancels.
-        var salida = await p.StandardOutput.ReadToEndAsync().WaitAsync(fin.Token);
-        await p.WaitForExitAsync(fin.Token);
-        return (p.ExitCode, salida);
+        // 30-second budget that also ends when the caller cancels; then the engine is ended.
+        try
+        {
+            var salida = await p.StandardOutput.ReadToEndAsync().WaitAsync(fin.Token);
+            await p.WaitForExitAsync(fin.Token);
+            return (p.ExitCode, salida);
+        }
+        catch (OperationCanceledException)
+        {
+            p.Kill(entireProcessTree: true);
+            throw;
+        }
     }
 
     /// <summary>Cuatro grupos de cuatro letras y cifras sin caracteres ambiguos, unidos con guion.</summary>

@@ -114,6 +114,6 @@ public class RustDesk
             await p.WaitForExitAsync(limite.Token);
             return (p.ExitCode, salida);
         }
-        catch (OperationCanceledException) { return (-1, ""); }
+        catch (OperationCanceledException) { p.Kill(entireProcessTree: true); return (-1, ""); }
     }
 }

@@ -17,11 +17,11 @@ public class NucleoAgente
 {
     public static readonly TimeSpan CambioDiario = TimeSpan.FromHours(24);
 
-    private AlmacenAgente em;
-    private MotorRustDesk en;
-    private ClienteServidor eo;
-    private InterruptorMotor ep;
-    private ILogger<NucleoAgente> eq;
+    private readonly AlmacenAgente _almacen;
+    private readonly MotorRustDesk _motor;
+    private readonly ClienteServidor _servidor;
+    private readonly InterruptorMotor _interruptor;
+    private readonly ILogger<NucleoAgente> _log;
 
     private readonly SemaphoreSlim _candado = new(1, 1);
     private enum Resultado { Hecho, NoAplica, ReintentarLuego }
@@ -36,7 +36,7 @@ public class NucleoAgente
         AlmacenAgente almacen, MotorRustDesk motor, ClienteServidor servidor,
         InterruptorMotor interruptor, ILogger<NucleoAgente> log)
     {
-        em = almacen; en = motor; eo = servidor; ep = interruptor; eq = log;
+        _almacen = almacen; _motor = motor; _servidor = servidor; _interruptor = interruptor; _log = log;
     }
 
     /// <summary>La sesión de la consola física del equipo.</summary>
@@ -56,14 +56,14 @@ public class NucleoAgente
     {
         if (_registrado || UuidMaquina() is not { } uid) return;
 
-        var (llave, _) = em.LlaveFirma();
+        var (llave, _) = _almacen.LlaveFirma();
         try
         {
-            var codigo = await eo.Registrar(rid, uid, llave, ct);
+            var codigo = await _servidor.Registrar(rid, uid, llave, ct);
             if (codigo == HttpStatusCode.NoContent)
             {
                 _registrado = true;
-                eq.LogInformation("Equipo registrado en el servidor: Motor Bravator activado (modo desatendido).");
+                _log.LogInformation("Equipo registrado en el servidor: Motor Bravator activado (modo desatendido).");
             }
             else if (codigo == HttpStatusCode.Conflict)
             {
@@ -72,7 +72,7 @@ public class NucleoAgente
             }
             else
             {
-                eq.LogWarning("No se pudo auto-registrar el equipo ({Codigo}); se reintenta.", (int)codigo);
+                _log.LogWarning("No se pudo auto-registrar el equipo ({Codigo}); se reintenta.", (int)codigo);
             }
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
@@ -85,7 +85,7 @@ public class NucleoAgente
     /// <summary>Al arrancar el agente (o el equipo): deja el ID publicado y la contraseña lista.</summary>
     public async Task Arrancar(CancellationToken ct)
     {
-        if (en.Ruta is not null) await en.AsegurarServicio(ct);
+        if (_motor.Ruta is not null) await _motor.AsegurarServicio(ct);
 
         // El ID puede tardar en existir o depender del servidor: se espera aquí mismo.
         if (await ObtenerIdEquipo(ct) is not { } rid) return;
@@ -93,23 +93,23 @@ public class NucleoAgente
         await _candado.WaitAsync(ct);
         try
         {
-            var e = em.Leer();
+            var e = _almacen.Leer();
             if (e.RustDeskId is not null && e.RustDeskId != rid && e.Llave is not null)
             {
                 // El equipo estaba inscrito con otro ID: la bóveda vieja no corresponde.
-                eq.LogWarning("El ID de RustDesk cambió ({Antes} → {Ahora}): hay que volver a inscribir el equipo desde la app.", e.RustDeskId, rid);
+                _log.LogWarning("El ID de RustDesk cambió ({Antes} → {Ahora}): hay que volver a inscribir el equipo desde la app.", e.RustDeskId, rid);
                 e = e with { Llave = null, Version = 0, Pendiente = null, PropiaServidor = null };
             }
 
             if (e.Contrasena is null)
             {
                 e = e with { Contrasena = MotorRustDesk.GenerarContrasena() };
-                eq.LogInformation("Primera contraseña generada (equipo sin inscribir).");
+                _log.LogInformation("Primera contraseña generada (equipo sin inscribir).");
             }
-            em.Guardar(e with { RustDeskId = rid });
+            _almacen.Guardar(e with { RustDeskId = rid });
 
             if (!await AplicarEnRustDesk(e.Contrasena, ct))
-                eq.LogError("No se pudo aplicar la contraseña a RustDesk.");
+                _log.LogError("No se pudo aplicar la contraseña a RustDesk.");
         }
         finally { _candado.Release(); }
 
@@ -130,7 +130,7 @@ public class NucleoAgente
     /// <summary>Si han pasado 24 horas desde la última contraseña y no hay nadie conectado, se genera otra.</summary>
     public async Task RotarSiToca(CancellationToken ct)
     {
-        var e = em.Leer();
+        var e = _almacen.Leer();
         if (e.RustDeskId is null || string.IsNullOrEmpty(e.Contrasena)) return;
 
         var ahora = DateTimeOffset.UtcNow;
@@ -138,7 +138,7 @@ public class NucleoAgente
         {
             // Sin hora anotada: la cuenta empieza a correr desde ahora.
             await _candado.WaitAsync(ct);
-            try { em.Guardar(em.Leer() with { Rotada = ahora }); } finally { _candado.Release(); }
+            try { _almacen.Guardar(_almacen.Leer() with { Rotada = ahora }); } finally { _candado.Release(); }
             return;
         }
         if (ahora - e.Rotada < CambioDiario || MotorBravator.HaySesiones) return;
@@ -146,7 +146,7 @@ public class NucleoAgente
         if (e.Llave is null)
         {
             await _candado.WaitAsync(ct);
-            try { await RotarLocal(em.Leer(), "cambio diario", ct); } finally { _candado.Release(); }
+            try { await RotarLocal(_almacen.Leer(), "cambio diario", ct); } finally { _candado.Release(); }
             return;
         }
 
@@ -157,23 +157,23 @@ public class NucleoAgente
         // Se anota la hora aunque no se haya rotado: si falta el servidor se reintenta en una hora,
         // y si no aplica, mañana.
         await _candado.WaitAsync(ct);
-        try { em.Guardar(em.Leer() with { Rotada = r == Resultado.ReintentarLuego ? ahora - CambioDiario + TimeSpan.FromHours(1) : ahora }); }
+        try { _almacen.Guardar(_almacen.Leer() with { Rotada = r == Resultado.ReintentarLuego ? ahora - CambioDiario + TimeSpan.FromHours(1) : ahora }); }
         finally { _candado.Release(); }
     }
 
     private async Task<CanalAgente.Respuesta> RotarLocal(AlmacenAgente.Estado e, string motivo, CancellationToken ct)
     {
         if (e.RustDeskId is null)
-            return new CanalAgente.Respuesta(false, "Este equipo todavía no tiene ID.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "Este equipo todavía no tiene ID.");
         if (e.Llave is not null)
-            return new CanalAgente.Respuesta(false, "Este equipo tiene dueño: inicia sesión para generar otra contraseña (queda guardada en su bóveda).", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "Este equipo tiene dueño: inicia sesión para generar otra contraseña (queda guardada en su bóveda).");
 
         var nueva = MotorRustDesk.GenerarContrasena();
-        em.Guardar(e with { Contrasena = nueva, Rotada = DateTimeOffset.UtcNow });
+        _almacen.Guardar(e with { Contrasena = nueva, Rotada = DateTimeOffset.UtcNow });
         if (!await AplicarEnRustDesk(nueva, ct))
-            eq.LogWarning("No se pudo aplicar la contraseña nueva a Bravator Remoto.");
-        eq.LogInformation("Contraseña de ayuda renovada ({Motivo}).", motivo);
-        return new CanalAgente.Respuesta(true, null, e.RustDeskId, false, nueva, null, null, null, 0, false, null);
+            _log.LogWarning("No se pudo aplicar la contraseña nueva a Bravator Remoto.");
+        _log.LogInformation("Contraseña de ayuda renovada ({Motivo}).", motivo);
+        return new CanalAgente.Respuesta(true, RustDeskId: e.RustDeskId, Contrasena: nueva);
     }
 
     /// <summary>
@@ -185,20 +185,20 @@ public class NucleoAgente
         await _candado.WaitAsync(ct);
         try
         {
-            var e = em.Leer();
+            var e = _almacen.Leer();
             if (e.RustDeskId is null) return Resultado.NoAplica;
 
-            var (llave, _) = em.LlaveFirma();
+            var (llave, _) = _almacen.LlaveFirma();
             using (llave)
             {
                 // 1. El estado de la bóveda en el servidor.
                 ClienteServidor.EstadoBoveda b;
                 HttpStatusCode codigo;
-                try { (b, codigo) = await eo.Estado(e.RustDeskId, llave, ct); }
+                try { (b, codigo) = await _servidor.Estado(e.RustDeskId, llave, ct); }
                 catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
                 { return Resultado.ReintentarLuego; } // Sin red: se reintenta
 
-                if (b is not null) ep.Servidor = b.Motor;
+                if (b is not null) _interruptor.Servidor = b.Motor;
 
                 if (b is null)
                 {
@@ -211,7 +211,7 @@ public class NucleoAgente
                 if (e.Llave is null) return Resultado.NoAplica;
                 if (b.RotacionPendiente || b.Modo != 0)
                 {
-                    eq.LogInformation("Sin rotación: {Motivo}.", b.RotacionPendiente ? "rotación de llave pendiente (la hace el dueño desde la app)" : "contraseña personalizada");
+                    _log.LogInformation("Sin rotación: {Motivo}.", b.RotacionPendiente ? "rotación de llave pendiente (la hace el dueño desde la app)" : "contraseña personalizada");
                     return Resultado.NoAplica;
                 }
 
@@ -223,13 +223,13 @@ public class NucleoAgente
 
                 // 3. Subirla. Si falla, el equipo se queda con la contraseña que tenía.
                 HttpStatusCode cod; string error;
-                try { (cod, error) = await eo.GuardarSecreto(e.RustDeskId, version, secreto, llave, ct); }
+                try { (cod, error) = await _servidor.GuardarSecreto(e.RustDeskId, version, secreto, llave, ct); }
                 catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
                 { return Resultado.ReintentarLuego; }
 
                 if (cod != HttpStatusCode.NoContent)
                 {
-                    eq.LogWarning("El servidor no aceptó la contraseña nueva ({Codigo}: {Error}).", (int)cod, error);
+                    _log.LogWarning("El servidor no aceptó la contraseña nueva ({Codigo}: {Error}).", (int)cod, error);
                     // 409 por versión: se reintenta más tarde.
                     return cod == HttpStatusCode.Conflict && error?.StartsWith("Versión") == true
                         ? Resultado.ReintentarLuego
@@ -237,11 +237,11 @@ public class NucleoAgente
                 }
 
                 // 4. Guardarla y aplicarla al motor (hasta tres intentos).
-                em.Guardar(e with { Contrasena = nueva, Version = version, Rotada = DateTimeOffset.UtcNow });
+                _almacen.Guardar(e with { Contrasena = nueva, Version = version, Rotada = DateTimeOffset.UtcNow });
                 for (int i = 0; i < 3 && !await AplicarEnRustDesk(nueva, ct); i++)
                     await Task.Delay(TimeSpan.FromSeconds(5), ct);
 
-                eq.LogInformation("Contraseña del arranque renovada (versión {Version}).", version);
+                _log.LogInformation("Contraseña del arranque renovada (versión {Version}).", version);
                 return Resultado.Hecho;
             }
         }
@@ -254,7 +254,7 @@ public class NucleoAgente
         await _candado.WaitAsync(ct);
         try
         {
-            var e = em.Leer();
+            var e = _almacen.Leer();
             await ReponerContrasenas(e, ct);
             if (e.RustDeskId is null) return; // Sin ID todavía: se reintenta solo.
 
@@ -263,18 +263,18 @@ public class NucleoAgente
 
             await InformarEquipo(e.RustDeskId, ct);
 
-            var (llave, _) = em.LlaveFirma();
+            var (llave, _) = _almacen.LlaveFirma();
             using (llave)
             {
                 ClienteServidor.EstadoBoveda b;
                 try
                 {
-                    (b, _) = await eo.Estado(e.RustDeskId, llave, ct);
+                    (b, _) = await _servidor.Estado(e.RustDeskId, llave, ct);
                 }
                 catch (Exception error) when (error is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
                 { return; }
 
-                if (b is not null) ep.Servidor = b.Motor;
+                if (b is not null) _interruptor.Servidor = b.Motor;
 
                 // Sin llave propia (equipo sin dueño) no hay sobres que entregar.
                 if (e.Llave is null || b is null || b.Version != e.Version || b.RotacionPendiente) return;
@@ -291,11 +291,11 @@ public class NucleoAgente
 
                 try
                 {
-                    var (codigo, error) = await eo.GuardarSobres(e.RustDeskId, e.Version, sobres, llave, ct);
+                    var (codigo, error) = await _servidor.GuardarSobres(e.RustDeskId, e.Version, sobres, llave, ct);
                     if (codigo == HttpStatusCode.NoContent)
-                        eq.LogInformation("Llave del equipo entregada a {N} computadora(s) aprobada(s) desde el panel.", sobres.Count);
+                        _log.LogInformation("Llave del equipo entregada a {N} computadora(s) aprobada(s) desde el panel.", sobres.Count);
                     else
-                        eq.LogWarning("El servidor no aceptó los sobres ({Codigo}: {Error}).", (int)codigo, error);
+                        _log.LogWarning("El servidor no aceptó los sobres ({Codigo}: {Error}).", (int)codigo, error);
                 }
                 catch (Exception error) when (error is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
                 { /* Se reintentará */ }
@@ -310,17 +310,17 @@ public class NucleoAgente
     /// </summary>
     private async Task ReponerContrasenas(AlmacenAgente.Estado e, CancellationToken ct)
     {
-        if (_propiaEnMotor || en.Ruta is null) return;
+        if (_propiaEnMotor || _motor.Ruta is null) return;
         var lista = e.ListaContrasenas;
-        var visibles = await en.AplicarContrasenas(lista.Select(c => c.Valor).ToList(), ct);
+        var aceptadas = await _motor.AplicarContrasenas(lista.Select(c => c.Valor).ToList(), ct);
 
-        if (visibles)
+        if (aceptadas)
         {
             _propiaEnMotor = true;
             if (e.Contrasenas is null)
-                em.Guardar(em.Leer() with { Contrasenas = lista, Propia = null });
+                _almacen.Guardar(_almacen.Leer() with { Contrasenas = lista, Propia = null });
             if (lista.Count > 0)
-                eq.LogInformation("{N} contraseña(s) del equipo repuesta(s) en el motor.", lista.Count);
+                _log.LogInformation("{N} contraseña(s) del equipo repuesta(s) en el motor.", lista.Count);
         }
     }
 
@@ -330,18 +330,18 @@ public class NucleoAgente
     async Task<CanalAgente.Respuesta> AgregarContrasena(AlmacenAgente.Estado e, CanalAgente.Peticion p, bool esAdministrador, CancellationToken ct)
     {
         if (!esAdministrador)
-            return new CanalAgente.Respuesta(false, "Solo un administrador de Windows puede cambiar las contraseñas de este equipo.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "Solo un administrador de Windows puede cambiar las contraseñas de este equipo.");
         var nombre = p.Nombre?.Trim();
-        if (ReglasContrasena.ValidarNombre(nombre) is { } en1)
-            return new CanalAgente.Respuesta(false, en1, null, false, null, null, null, null, 0, false, null);
-        if (ReglasContrasena.Validar(p.Propia) is { } ep1)
-            return new CanalAgente.Respuesta(false, ep1, null, false, null, null, null, null, 0, false, null);
+        if (ReglasContrasena.ValidarNombre(nombre) is { } errorNombre)
+            return new CanalAgente.Respuesta(false, errorNombre);
+        if (ReglasContrasena.Validar(p.Propia) is { } errorContrasena)
+            return new CanalAgente.Respuesta(false, errorContrasena);
 
         var lista = e.ListaContrasenas;
         if (lista.Any(c => string.Equals(c.Nombre, nombre, StringComparison.CurrentCultureIgnoreCase)))
-            return new CanalAgente.Respuesta(false, $"Ya hay una contraseña llamada «{nombre}». Elimínala primero o usa otro nombre.", null, false, null, null, null, null, 0, false, null);
-        if (lista.Count >= 3)
-            return new CanalAgente.Respuesta(false, $"Este equipo ya tiene {3} contraseñas (el máximo). Elimina una para agregar otra.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, $"Ya hay una contraseña llamada «{nombre}». Elimínala primero o usa otro nombre.");
+        if (lista.Count >= CanalAgente.MaxContrasenas)
+            return new CanalAgente.Respuesta(false, $"Este equipo ya tiene {CanalAgente.MaxContrasenas} contraseñas (el máximo). Elimina una para agregar otra.");
 
         var actualizada = lista.Append(new AlmacenAgente.ContrasenaEquipo(nombre, p.Propia, DateTimeOffset.UtcNow)).ToList();
         return await Guardar(e, actualizada, $"Contraseña «{nombre}» agregada.", ct);
@@ -350,11 +350,11 @@ public class NucleoAgente
     async Task<CanalAgente.Respuesta> QuitarContrasena(AlmacenAgente.Estado e, CanalAgente.Peticion p, bool esAdministrador, CancellationToken ct)
     {
         if (!esAdministrador)
-            return new CanalAgente.Respuesta(false, "Solo un administrador de Windows puede cambiar las contraseñas de este equipo.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "Solo un administrador de Windows puede cambiar las contraseñas de este equipo.");
         var lista = e.ListaContrasenas;
         var actualizada = lista.Where(c => !string.Equals(c.Nombre, p.Nombre?.Trim(), StringComparison.CurrentCultureIgnoreCase)).ToList();
         if (actualizada.Count == lista.Count)
-            return new CanalAgente.Respuesta(false, "No existe una contraseña con ese nombre.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "No existe una contraseña con ese nombre.");
         return await Guardar(e, actualizada, $"Contraseña «{p.Nombre?.Trim()}» eliminada.", ct);
     }
 
@@ -363,13 +363,13 @@ public class NucleoAgente
     /// </summary>
     async Task<CanalAgente.Respuesta> Guardar(AlmacenAgente.Estado e, List<AlmacenAgente.ContrasenaEquipo> lista, string registro, CancellationToken ct)
     {
-        if (en.Ruta is null || !await en.AplicarContrasenas(lista.Select(c => c.Valor).ToList(), ct))
-            return new CanalAgente.Respuesta(false, "Bravator Remoto no aceptó el cambio (¿está instalado y actualizado?).", null, false, null, null, null, null, 0, false, null);
-        var e2 = e with { Contrasenas = lista, Propia = null };
-        em.Guardar(e2);
+        if (_motor.Ruta is null || !await _motor.AplicarContrasenas(lista.Select(c => c.Valor).ToList(), ct))
+            return new CanalAgente.Respuesta(false, "Bravator Remoto no aceptó el cambio (¿está instalado y actualizado?).");
+        var actualizado = e with { Contrasenas = lista, Propia = null };
+        _almacen.Guardar(actualizado);
         _propiaEnMotor = true;
-        eq.LogInformation("{Registro} El equipo tiene {N} contraseña(s) adicional(es).", registro, lista.Count);
-        return new CanalAgente.Respuesta(true, null, e.RustDeskId, e.Llave is not null, null, null, null, null, 0, lista.Count > 0, Info(e2));
+        _log.LogInformation("{Registro} El equipo tiene {N} contraseña(s) adicional(es).", registro, lista.Count);
+        return new CanalAgente.Respuesta(true, RustDeskId: e.RustDeskId, Inscrito: e.Llave is not null, TienePropia: lista.Count > 0, Contrasenas: Info(actualizado));
     }
 
     /// <summary>
@@ -380,23 +380,23 @@ public class NucleoAgente
     {
         while (!ct.IsCancellationRequested)
         {
-            if (en.Ruta is not null && await en.ObtenerId(ct) is { } d2) return d2;
-            if (em.Leer().RustDeskId is { } guardado) return guardado;
+            if (_motor.Ruta is not null && await _motor.ObtenerId(ct) is { } id) return id;
+            if (_almacen.Leer().RustDeskId is { } guardado) return guardado;
             if (UuidMaquina() is { } uid)
             {
-                var (llave, _) = em.LlaveFirma();
+                var (llave, _) = _almacen.LlaveFirma();
                 try
                 {
-                    if (await eo.PedirId(uid, llave, ct) is { Length: > 0 } asignado)
+                    if (await _servidor.PedirId(uid, llave, ct) is { Length: > 0 } asignado)
                     {
-                        eq.LogInformation("ID del equipo asignado por el servidor: {Id}.", asignado);
+                        _log.LogInformation("ID del equipo asignado por el servidor: {Id}.", asignado);
                         return asignado;
                     }
                 }
                 catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested) { }
                 finally { llave.Dispose(); }
             }
-            eq.LogInformation("Esperando el ID del equipo (sin red o sin respuesta del servidor)…");
+            _log.LogInformation("Esperando el ID del equipo (sin red o sin respuesta del servidor)…");
             await Task.Delay(TimeSpan.FromSeconds(30), ct);
         }
         return null;
@@ -404,7 +404,7 @@ public class NucleoAgente
 
     /// <summary>Sin motor no hay nada que aplicar: se da por hecho.</summary>
     private Task<bool> AplicarEnRustDesk(string contrasena, CancellationToken ct)
-        => en.Ruta is null ? Task.FromResult(true) : en.Aplicar(contrasena, ct);
+        => _motor.Ruta is null ? Task.FromResult(true) : _motor.Aplicar(contrasena, ct);
 
     /// <summary>
     /// Manda al servidor el nombre del equipo, el usuario de la consola, el sistema operativo y la
@@ -414,13 +414,13 @@ public class NucleoAgente
     {
         if (DateTimeOffset.UtcNow - _ultimoInforme < TimeSpan.FromHours(6)) return;
 
-        var (llave, _) = em.LlaveFirma();
+        var (llave, _) = _almacen.LlaveFirma();
         try
         {
-            var codigo = await eo.Informar(
+            var codigo = await _servidor.Informar(
                 rid, Environment.MachineName, UsuarioConsola() ?? "", SistemaOperativo(),
                 ActualizadorAgente.Actual.ToString(3), llave, ct);
-            if (codigo == System.Net.HttpStatusCode.NoContent) _ultimoInforme = DateTimeOffset.UtcNow;
+            if (codigo == HttpStatusCode.NoContent) _ultimoInforme = DateTimeOffset.UtcNow;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested) { }
         finally { llave.Dispose(); }
@@ -466,25 +466,25 @@ public class NucleoAgente
         {
             try
             {
-                var e = await IdAlDia(em.Leer(), ct);
+                var e = await IdAlDia(_almacen.Leer(), ct);
                 return p.Op switch
                 {
-                    "estado" => new CanalAgente.Respuesta(true, null, e.RustDeskId, e.Llave is not null, null, null, null, null, 0, e.ListaContrasenas.Count > 0, Info(e)),
+                    "estado" => new CanalAgente.Respuesta(true, RustDeskId: e.RustDeskId, Inscrito: e.Llave is not null, TienePropia: e.ListaContrasenas.Count > 0, Contrasenas: Info(e)),
                     "agregar-contrasena" => await AgregarContrasena(e, p, esAdministrador, ct),
                     "quitar-contrasena" => await QuitarContrasena(e, p, esAdministrador, ct),
                     "rotar-contrasena" => await RotarLocal(e, "a petición de quien está en el equipo", ct),
-                    "contrasena" => new CanalAgente.Respuesta(true, null, e.RustDeskId, e.Llave is not null, e.Contrasena, null, null, null, 0, false, null),
+                    "contrasena" => new CanalAgente.Respuesta(true, RustDeskId: e.RustDeskId, Inscrito: e.Llave is not null, Contrasena: e.Contrasena),
                     "intercambio" => e.RustDeskId is null
-                        ? new CanalAgente.Respuesta(false, "Este equipo aún no tiene ID.", null, false, null, null, null, null, 0, false, null)
-                        : new CanalAgente.Respuesta(true, null, e.RustDeskId, false, MotorBravator.Intercambio.Nueva(), null, null, null, 0, false, null),
+                        ? new CanalAgente.Respuesta(false, "Este equipo aún no tiene ID.")
+                        : new CanalAgente.Respuesta(true, RustDeskId: e.RustDeskId, Contrasena: MotorBravator.Intercambio.Nueva()),
                     "inscribir" => await Inscribir(e, p, ct),
                     "confirmar" => await Confirmar(e, ct),
-                    _ => new CanalAgente.Respuesta(false, "Operación desconocida.", null, false, null, null, null, null, 0, false, null),
+                    _ => new CanalAgente.Respuesta(false, "Operación desconocida."),
                 };
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
             {
-                return new CanalAgente.Respuesta(false, "El agente no pudo comunicarse con el servidor.", null, false, null, null, null, null, 0, false, null);
+                return new CanalAgente.Respuesta(false, "El agente no pudo comunicarse con el servidor.");
             }
         }
         finally { _candado.Release(); }
@@ -496,10 +496,10 @@ public class NucleoAgente
     /// </summary>
     private async Task<AlmacenAgente.Estado> IdAlDia(AlmacenAgente.Estado e, CancellationToken ct)
     {
-        if (en.Ruta is null || await en.ObtenerId(ct) is not { } d2 || d2 == e.RustDeskId) return e;
-        eq.LogWarning("El ID del motor cambió ({Antes} → {Ahora}): hay que volver a inscribir el equipo.", e.RustDeskId, d2);
-        e = e with { RustDeskId = d2, Llave = null, Version = 0, Pendiente = null, PropiaServidor = null };
-        em.Guardar(e);
+        if (_motor.Ruta is null || await _motor.ObtenerId(ct) is not { } id || id == e.RustDeskId) return e;
+        _log.LogWarning("El ID del motor cambió ({Antes} → {Ahora}): hay que volver a inscribir el equipo.", e.RustDeskId, id);
+        e = e with { RustDeskId = id, Llave = null, Version = 0, Pendiente = null, PropiaServidor = null };
+        _almacen.Guardar(e);
         if (e.Contrasena is { } contrasena) await AplicarEnRustDesk(contrasena, ct);
         return e;
     }
@@ -512,24 +512,24 @@ public class NucleoAgente
     private async Task<CanalAgente.Respuesta> Inscribir(AlmacenAgente.Estado e, CanalAgente.Peticion p, CancellationToken ct)
     {
         if (e.RustDeskId is null)
-            return new CanalAgente.Respuesta(false, "Este equipo todavía no tiene ID.", null, false, null, null, null, null, 0, false, null);
-        if (string.IsNullOrEmpty(p.Acceso) || p.Dispositivo is not { } dueno)
-            return new CanalAgente.Respuesta(false, "Falta la sesión del dueño.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "Este equipo todavía no tiene ID.");
+        if (string.IsNullOrEmpty(p.Acceso) || p.Dispositivo is not { } dispositivo)
+            return new CanalAgente.Respuesta(false, "Falta la sesión del dueño.");
 
-        var (ok, razon) = await eo.VerificarDueno(p.Acceso, e.RustDeskId, dueno, ct);
-        if (ok is null) return new CanalAgente.Respuesta(false, razon, null, false, null, null, null, null, 0, false, null);
+        var (dueno, razon) = await _servidor.VerificarDueno(p.Acceso, e.RustDeskId, dispositivo, ct);
+        if (dueno is null) return new CanalAgente.Respuesta(false, razon);
 
         var llave = Boveda.NuevaLlaveEquipo();
         var contrasena = MotorRustDesk.GenerarContrasena();
-        int version = ok.VersionActual + 1;
+        int version = dueno.VersionActual + 1;
         var secreto = Boveda.CifrarSecreto(contrasena, llave, e.RustDeskId, version);
-        var sobre = Boveda.Envolver(llave, ok.PublicaDispositivo);
+        var sobre = Boveda.Envolver(llave, dueno.PublicaDispositivo);
 
-        em.Guardar(e with { Pendiente = new AlmacenAgente.Inscripcion(contrasena, llave, version) });
-        var (clave, _) = em.LlaveFirma();
+        _almacen.Guardar(e with { Pendiente = new AlmacenAgente.Inscripcion(contrasena, llave, version) });
+        var (clave, _) = _almacen.LlaveFirma();
         using (clave)
         {
-            return new CanalAgente.Respuesta(true, null, e.RustDeskId, false, null, clave.ExportSubjectPublicKeyInfo(), secreto, sobre, version, false, null);
+            return new CanalAgente.Respuesta(true, RustDeskId: e.RustDeskId, PublicaAgente: clave.ExportSubjectPublicKeyInfo(), Cifrado: secreto, Sobre: sobre, Version: version);
         }
     }
 
@@ -541,24 +541,24 @@ public class NucleoAgente
     {
         var p = e.Pendiente;
         if (p is null || e.RustDeskId is null)
-            return new CanalAgente.Respuesta(false, "No hay inscripción en curso.", null, false, null, null, null, null, 0, false, null);
+            return new CanalAgente.Respuesta(false, "No hay inscripción en curso.");
 
         // La versión del servidor tiene que ser la pendiente.
-        var (llave, _) = em.LlaveFirma();
+        var (llave, _) = _almacen.LlaveFirma();
         using (llave)
         {
-            var (b, codigo) = await eo.Estado(e.RustDeskId, llave, ct);
+            var (b, codigo) = await _servidor.Estado(e.RustDeskId, llave, ct);
             if (b is null)
-                return new CanalAgente.Respuesta(false, codigo == HttpStatusCode.Forbidden ? "El servidor aún no autoriza a este agente." : "El servidor no respondió.", null, false, null, null, null, null, 0, false, null);
+                return new CanalAgente.Respuesta(false, codigo == HttpStatusCode.Forbidden ? "El servidor aún no autoriza a este agente." : "El servidor no respondió.");
             if (b.Version != p.Version)
-                return new CanalAgente.Respuesta(false, "La bóveda no tiene la contraseña nueva: vuelve a intentarlo.", null, false, null, null, null, null, 0, false, null);
+                return new CanalAgente.Respuesta(false, "La bóveda no tiene la contraseña nueva: vuelve a intentarlo.");
         }
 
-        em.Guardar(e with { Llave = p.Llave, Contrasena = p.Contrasena, Version = p.Version, Pendiente = null, PropiaServidor = null });
+        _almacen.Guardar(e with { Llave = p.Llave, Contrasena = p.Contrasena, Version = p.Version, Pendiente = null, PropiaServidor = null });
         CryptographicOperations.ZeroMemory(p.Llave);
 
         bool ok = await AplicarEnRustDesk(p.Contrasena, ct);
-        eq.LogInformation("Equipo inscrito (versión {Version}).", p.Version);
-        return new CanalAgente.Respuesta(ok, ok ? null : "La bóveda quedó lista, pero RustDesk no aceptó la contraseña.", e.RustDeskId, true, p.Contrasena, null, null, null, 0, false, null);
+        _log.LogInformation("Equipo inscrito (versión {Version}).", p.Version);
+        return new CanalAgente.Respuesta(ok, ok ? null : "La bóveda quedó lista, pero RustDesk no aceptó la contraseña.", e.RustDeskId, true, p.Contrasena);
     }
 }

@@ -130,21 +130,21 @@ public class ClienteServidor
   public async Task<(Dueno? Dueno,string? Motivo)> VerificarDueno(string acceso,string rid,Guid dispositivo,CancellationToken ct)
   {
     // The identifier is escaped because it is placed in the path.
-    using var req1=new HttpRequestMessage(HttpMethod.Get,$"/v1/equipos/{Uri.EscapeDataString(rid)}/estado");
-    req1.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",acceso);
-    HttpResponseMessage por=await _http.SendAsync(req1,ct);
+    using var pedidoEstado=new HttpRequestMessage(HttpMethod.Get,$"/v1/equipos/{Uri.EscapeDataString(rid)}/estado");
+    pedidoEstado.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",acceso);
+    HttpResponseMessage respuestaEstado=await _http.SendAsync(pedidoEstado,ct);
     // Only 401 is reported as a bad session. Any other failure is treated as an unknown machine.
-    if(!por.IsSuccessStatusCode) return (null, por.StatusCode==HttpStatusCode.Unauthorized
+    if(!respuestaEstado.IsSuccessStatusCode) return (null, respuestaEstado.StatusCode==HttpStatusCode.Unauthorized
       ? "Sesión inválida." : "El servidor no reconoce este equipo.");
-    JsonElement estado=await por.Content.ReadFromJsonAsync<JsonElement>(Json,ct);
+    JsonElement estado=await respuestaEstado.Content.ReadFromJsonAsync<JsonElement>(Json,ct);
     // If "esDueno" is missing, GetProperty throws instead of returning a reason.
     if(!estado.GetProperty("esDueno").GetBoolean())
       return (null,"Solo el dueño del equipo puede inscribirlo.");
-    using var req2=new HttpRequestMessage(HttpMethod.Get,"/v1/dispositivos");
-    req2.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",acceso);
-    HttpResponseMessage pore=await _http.SendAsync(req2,ct);
-    if(!pore.IsSuccessStatusCode) return (null,"No se pudieron leer tus computadoras.");
-    var pcs=await pore.Content.ReadFromJsonAsync<List<JsonElement>>(Json,ct);
+    using var pedidoDispositivos=new HttpRequestMessage(HttpMethod.Get,"/v1/dispositivos");
+    pedidoDispositivos.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",acceso);
+    HttpResponseMessage respuestaDispositivos=await _http.SendAsync(pedidoDispositivos,ct);
+    if(!respuestaDispositivos.IsSuccessStatusCode) return (null,"No se pudieron leer tus computadoras.");
+    var pcs=await respuestaDispositivos.Content.ReadFromJsonAsync<List<JsonElement>>(Json,ct);
     // Only an exact "Aprobado" state counts. FirstOrDefault on a struct yields a default
     // JsonElement when nothing matches.
     JsonElement pc=pcs!.FirstOrDefault(x=>x.GetProperty("id").GetGuid()==dispositivo && x.GetProperty("estado").GetString()=="Aprobado");

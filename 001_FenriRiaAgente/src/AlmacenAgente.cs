@@ -19,8 +19,8 @@ public class AlmacenAgente(ILogger<AlmacenAgente> log)
     /// fails to decrypt and the agent starts empty.
     /// </summary>
     private static readonly byte[] Entropia = "fenriria/agente/v1"u8.ToArray();
-    private const string NombreLlave = "FenriRia-Agente";
-    private static readonly CngProvider Tpm = new("Microsoft Platform Crypto Provider");
+    internal const string NombreLlave = "FenriRia-Agente";
+    internal static readonly CngProvider Tpm = new("Microsoft Platform Crypto Provider");
 
     public static string Carpeta => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "FenriRia", "agente");

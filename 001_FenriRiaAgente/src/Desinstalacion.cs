@@ -21,12 +21,12 @@ public static class Desinstalacion
       }
     }
     // The key may live in either provider, so both are checked.
-    foreach(CngProvider proveedor in new[]{new CngProvider("Microsoft Platform Crypto Provider"),CngProvider.MicrosoftSoftwareKeyStorageProvider})
+    foreach(CngProvider proveedor in new[]{AlmacenAgente.Tpm,CngProvider.MicrosoftSoftwareKeyStorageProvider})
     {
       try
       {
-        if(CngKey.Exists("FenriRia-Agente",proveedor,CngKeyOpenOptions.MachineKey))
-          CngKey.Open("FenriRia-Agente",proveedor,CngKeyOpenOptions.MachineKey).Delete();
+        if(CngKey.Exists(AlmacenAgente.NombreLlave,proveedor,CngKeyOpenOptions.MachineKey))
+          CngKey.Open(AlmacenAgente.NombreLlave,proveedor,CngKeyOpenOptions.MachineKey).Delete();
       }
       catch(CryptographicException)
       {

@@ -42,7 +42,7 @@ public class ActualizadorAgente : BackgroundService
             // It waits 20 seconds before relaunching the tray app and cleaning up, then 10 more
             // minutes before the first server check.
             await Task.Delay(TimeSpan.FromSeconds(20), ct);
-            RelanzarAppSiHacia();     // si nos actualizó en desatendido, reabre la bandeja en cada sesión
+            RelanzarAppSiHaceFalta();     // si nos actualizó en desatendido, reabre la bandeja en cada sesión
             LimpiarDescargasViejas();
             if (!OperatingSystem.IsWindowsVersionAtLeast(10)) return;          // el instalador es solo de Windows
             await Task.Delay(TimeSpan.FromMinutes(10), ct);
@@ -68,7 +68,7 @@ public class ActualizadorAgente : BackgroundService
                     if (nueva != null && PuedeInstalarAhora(nueva) && !Ocupado())
                         await Instalar(nueva, ct);
                 }
-                catch (Exception e) when (e is HttpRequestException or IOException or System.Management.ManagementException or JsonException or UnauthorizedAccessException
+                catch (Exception e) when (e is HttpRequestException or IOException or ManagementException or JsonException or UnauthorizedAccessException
                                               || (e is TaskCanceledException && !ct.IsCancellationRequested))
                 {
                     // A TaskCanceledException while ct is still live comes from the HttpClient
@@ -199,7 +199,7 @@ public class ActualizadorAgente : BackgroundService
             foreach (ManagementBaseObject m in sp.Get())
                 using (m)
                     if (m["SessionId"] is uint id && id != 0 && !sesiones.Contains(id)) sesiones.Add(id);
-        // This is written before the installer starts, and RelanzarAppSiHacia reads it back on the
+        // This is written before the installer starts, and RelanzarAppSiHaceFalta reads it back on the
         // next start.
         File.WriteAllText(ArchivoRelanzar, JsonSerializer.Serialize(sesiones, Json));
 
@@ -237,7 +237,7 @@ public class ActualizadorAgente : BackgroundService
 
     /// <summary>Si la actualización dejó anotadas sesiones, reabre
     /// <c>FenriRia.App.exe --bandeja</c> en cada sesión que la tenía. Sin nada anotado no hace nada.</summary>
-    void RelanzarAppSiHacia()
+    void RelanzarAppSiHaceFalta()
     {
         if (!File.Exists(ArchivoRelanzar)) return;
         List<uint> sesiones;

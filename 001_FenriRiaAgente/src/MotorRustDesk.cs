@@ -44,10 +44,10 @@ public class MotorRustDesk
             new[] { "--option", "auto-disconnect-timeout", Math.Clamp(opciones.CierreInactividadMin, 1, 240).ToString() },
         };
         // Servidor propio, si se configuró.
-        if (!string.IsNullOrWhiteSpace(opciones.ServidorId)) cmds.Add(new[] { "--option", "custom-rendezvous-server", opciones.ServidorId! });
-        if (!string.IsNullOrWhiteSpace(opciones.ServidorRelay)) cmds.Add(new[] { "--option", "relay-server", opciones.ServidorRelay! });
-        if (!string.IsNullOrWhiteSpace(opciones.ClaveServidor)) cmds.Add(new[] { "--option", "key", opciones.ClaveServidor! });
-        if (!string.IsNullOrWhiteSpace(opciones.Servidor)) cmds.Add(new[] { "--option", "api-server", opciones.Servidor! });
+        if (!string.IsNullOrWhiteSpace(opciones.ServidorId)) cmds.Add(new[] { "--option", "custom-rendezvous-server", opciones.ServidorId });
+        if (!string.IsNullOrWhiteSpace(opciones.ServidorRelay)) cmds.Add(new[] { "--option", "relay-server", opciones.ServidorRelay });
+        if (!string.IsNullOrWhiteSpace(opciones.ClaveServidor)) cmds.Add(new[] { "--option", "key", opciones.ClaveServidor });
+        if (!string.IsNullOrWhiteSpace(opciones.Servidor)) cmds.Add(new[] { "--option", "api-server", opciones.Servidor });
 
         // Orders run in list order, so the password always goes first and a rejection leaves the
         // later options unapplied.

@@ -59,7 +59,7 @@ public static class DescargaReanudable
         int leido = await s.ReadAsync(buf.AsMemory(), corte.Token);
         // Disarms the timer after each read, so only the wait on a single read counts toward the
         // limit.
-        corte.CancelAfter(System.Threading.Timeout.InfiniteTimeSpan);
+        corte.CancelAfter(Timeout.InfiniteTimeSpan);
         return leido;   // si vino 0, es FIN DE ENTREGA real (Content-Length cumplido o el servidor cerro)
     }
 }

@@ -1,4 +1,4 @@
-using System;
+using Microsoft.Win32;
 
 namespace FenriRia.Cripto;
 
@@ -18,8 +18,8 @@ public static class UbicadorMotor
     /// <summary>Busca el motor instalado. <c>null</c> si no hay; que el llamador lo diga.</summary>
     public static Motor? Buscar(string? rutaManual = null)
     {
-        if (!string.IsNullOrWhiteSpace(rutaManual) && System.IO.File.Exists(rutaManual))
-            return new Motor(rutaManual!, System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(rutaManual)) ?? "RustDesk");
+        if (!string.IsNullOrWhiteSpace(rutaManual) && File.Exists(rutaManual))
+            return new Motor(rutaManual, Path.GetFileName(Path.GetDirectoryName(rutaManual)) ?? "RustDesk");
 
         // Primero el servicio instalado: es lo que de verdad corre en esta
         // máquina y no depende de adivinar dónde se puso.
@@ -30,25 +30,25 @@ public static class UbicadorMotor
         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         foreach (string directo in new[]
         {
-            System.IO.Path.Combine(pf, "BravatorRemoto", "BravatorRemoto.exe"),
-            System.IO.Path.Combine(pf, "BravatorRemoto", "rustdesk.exe"),
+            Path.Combine(pf, "BravatorRemoto", "BravatorRemoto.exe"),
+            Path.Combine(pf, "BravatorRemoto", "rustdesk.exe"),
         })
         {
-            if (System.IO.File.Exists(directo)) return new Motor(directo, "BravatorRemoto");
+            if (File.Exists(directo)) return new Motor(directo, "BravatorRemoto");
         }
 
         // Hay instalación pero sin el servicio que le toca: no es sano tirar
         // de RustDesk encima de algo a medio instalar, así que se planta.
-        if (ExisteServicio("BravatorRemoto") || System.IO.Directory.Exists(System.IO.Path.Combine(pf, "BravatorRemoto")))
+        if (ExisteServicio("BravatorRemoto") || Directory.Exists(Path.Combine(pf, "BravatorRemoto")))
             return null;
 
         // RustDesk is only tried when there is no BravatorRemoto service and no BravatorRemoto
         // folder.
-        string? porServicioR = RutaDelServicio("RustDesk");
-        if (porServicioR is not null) return new Motor(porServicioR, "RustDesk");
+        string? porServicioRustDesk = RutaDelServicio("RustDesk");
+        if (porServicioRustDesk is not null) return new Motor(porServicioRustDesk, "RustDesk");
 
-        string fallback = System.IO.Path.Combine(pf, "RustDesk", "rustdesk.exe");
-        return System.IO.File.Exists(fallback) ? new Motor(fallback, "RustDesk") : null;
+        string fallback = Path.Combine(pf, "RustDesk", "rustdesk.exe");
+        return File.Exists(fallback) ? new Motor(fallback, "RustDesk") : null;
     }
 
     /// <summary>
@@ -59,11 +59,11 @@ public static class UbicadorMotor
     {
         try
         {
-            using Microsoft.Win32.RegistryKey? k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using RegistryKey? k = Registry.LocalMachine.OpenSubKey(
                 @"SYSTEM\CurrentControlSet\Services\" + servicio);
             return k is not null;
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or System.IO.IOException)
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             return false;
         }
@@ -73,21 +73,21 @@ public static class UbicadorMotor
     {
         try
         {
-            using Microsoft.Win32.RegistryKey? k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using RegistryKey? k = Registry.LocalMachine.OpenSubKey(
                 @"SYSTEM\CurrentControlSet\Services\" + servicio);
             string? imagePath = k?.GetValue("ImagePath") as string;
             if (string.IsNullOrEmpty(imagePath)) return null;
 
             // La ruta va entre comillas y le siguen los argumentos.
-            string exe = System.Environment.ExpandEnvironmentVariables(imagePath.Trim());
+            string exe = Environment.ExpandEnvironmentVariables(imagePath.Trim());
             // "\"C:\\A B\\x.exe\" --run" gives C:\A B\x.exe. With no closing quote, the length is
             // 0 and the check below fails. An unquoted path is cut at the first space.
             string ruta = exe.StartsWith('"')
                 ? exe.Substring(1, Math.Max(1, exe.IndexOf('"', 1)) - 1)
                 : exe.Split(' ')[0];
-            return System.IO.File.Exists(ruta) ? ruta : null;
+            return File.Exists(ruta) ? ruta : null;
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or System.IO.IOException)
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             return null;
         }

@@ -37,13 +37,13 @@ public partial class App : System.Windows.Application
 
         if (e.Args.Length == 3 && e.Args[0] == "--configurar-rustdesk")
         {
-            IConfiguration c0 = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: true).Build();
-            Configuracion cfg0 = c0.GetSection("FenriRia").Get<Configuracion>() ?? new Configuracion();
-            RustDesk elev = new(cfg0, null);
+            IConfiguration ajustes = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: true).Build();
+            Configuracion cfgElevada = ajustes.GetSection("FenriRia").Get<Configuracion>() ?? new Configuracion();
+            RustDesk rustDesk = new(cfgElevada, null);
 
             // The result of ConfigurarElevado becomes the exit code. A third argument that is not
             // an integer falls back to 10.
-            Shutdown(elev.ConfigurarElevado(e.Args[1], int.TryParse(e.Args[2], out int pp) ? pp : 10));
+            Shutdown(rustDesk.ConfigurarElevado(e.Args[1], int.TryParse(e.Args[2], out int minutos) ? minutos : 10));
             return; // Salida temprana: no hay ventanas que mostrar.
         }
 

@@ -66,9 +66,9 @@ public class Actualizaciones
     public Task<string?> Instalar(IProgress<string>? progreso = null)
     {
         // Callers that arrive while an install is running share the same task.
-        var en = _enCurso;
-        if (en is not null && !en.IsCompleted)
-        { progreso?.Report("Instalando la actualización…"); return en; }
+        var enCurso = _enCurso;
+        if (enCurso is not null && !enCurso.IsCompleted)
+        { progreso?.Report("Instalando la actualización…"); return enCurso; }
         // Con una conexión abierta se pregunta antes: actualizar cierra la app y puede cortarla.
         if (_conexiones.HayConexionAbierta() && !DialogoConfirmar.Preguntar(System.Windows.Application.Current.MainWindow,
                 "¿Actualizar ahora?",

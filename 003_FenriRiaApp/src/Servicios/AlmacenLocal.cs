@@ -40,18 +40,18 @@ public class AlmacenLocal
             if (todo is not null && todo.Protegidas && LlavesProtegidas.Existen())
             {
                 _protegidas = true;
-                var (d, f) = LlavesProtegidas.Abrir();
-                return LlavesDispositivo.Desde(d, f);
+                var (cifrado, firma) = LlavesProtegidas.Abrir();
+                return LlavesDispositivo.Desde(cifrado, firma);
             }
             // De la versión en que estaban cifradas con DPAPI a secas: entran al TPM, y
             // el archivo pierde las claves en claro. Las mismas: las de enrolado y cifrado
             // tienen huella, y el servidor las reconoce sin reinscribir el dispositivo.
-            if (todo?.PrivadaCifrado is { } dClave && todo.PrivadaFirma is { } fCifrada)
+            if (todo?.PrivadaCifrado is { } privadaCifrado && todo.PrivadaFirma is { } privadaFirma)
             {
-                using var viejas = LlavesDispositivo.Importar(dClave, fCifrada);
-                LlavesProtegidas.Importar(dClave, fCifrada);
-                var (h, f) = LlavesProtegidas.Abrir();
-                var nuevas = LlavesDispositivo.Desde(h, f);
+                using var viejas = LlavesDispositivo.Importar(privadaCifrado, privadaFirma);
+                LlavesProtegidas.Importar(privadaCifrado, privadaFirma);
+                var (cifrado, firma) = LlavesProtegidas.Abrir();
+                var nuevas = LlavesDispositivo.Desde(cifrado, firma);
                 // The TPM copy must carry the same public keys as the file, because those are the
                 // ones the server knows. On a mismatch the TPM copy is deleted and the file keys
                 // are used.
@@ -62,7 +62,7 @@ public class AlmacenLocal
                     // el servidor conoce.
                     nuevas.Dispose();
                     LlavesProtegidas.Borrar();
-                    return LlavesDispositivo.Importar(dClave, fCifrada);
+                    return LlavesDispositivo.Importar(privadaCifrado, privadaFirma);
                 }
                 _protegidas = true;
                 // The private keys leave the file only after the TPM copy has matched, so a failed
@@ -74,11 +74,11 @@ public class AlmacenLocal
             // created. The server does not know them, so the device id is cleared.
             if (todo is null || todo.Protegidas)
             {
-                var (h, f) = LlavesProtegidas.Crear();
+                var (cifrado, firma) = LlavesProtegidas.Crear();
                 _protegidas = true;
                 dispositivo = null;
                 Escribir("llaves.bin", new DatosLlaves(null, null, null, servidor, true));
-                return LlavesDispositivo.Desde(h, f);
+                return LlavesDispositivo.Desde(cifrado, firma);
             }
         }
         catch (CryptographicException)
@@ -89,14 +89,14 @@ public class AlmacenLocal
 
         // Sin TPM: las de siempre. Un TPM ausente o con el bit de intento de propiedad
         // apagado no puede detener la app.
-        if (todo?.PrivadaCifrado is { } d2 && todo.PrivadaFirma is { } f2)
-            return LlavesDispositivo.Importar(d2, f2);
+        if (todo?.PrivadaCifrado is { } cifradoEnArchivo && todo.PrivadaFirma is { } firmaEnArchivo)
+            return LlavesDispositivo.Importar(cifradoEnArchivo, firmaEnArchivo);
         // This is also reached when a protected file has no TPM to open. New file keys replace it,
         // and the device id is dropped.
-        var nuevas2 = LlavesDispositivo.Generar();
-        Escribir("llaves.bin", new DatosLlaves(nuevas2.PrivadaCifrado, nuevas2.PrivadaFirma, null, servidor));
+        var generadas = LlavesDispositivo.Generar();
+        Escribir("llaves.bin", new DatosLlaves(generadas.PrivadaCifrado, generadas.PrivadaFirma, null, servidor));
         dispositivo = null;
-        return nuevas2;
+        return generadas;
     }
 
     /// <summary>

@@ -113,8 +113,8 @@ public class BovedaEsteEquipo
     {
         // An expired session is raised as ErrorApi, so Proteger's handler turns it into the error
         // message.
-        var access = await _sesion.AccesoVigente() ?? throw new ErrorApi(System.Net.HttpStatusCode.Unauthorized, "Tu sesión expiró.");
-        var r = await _agente.Pedir(new CanalAgente.Peticion("inscribir", access, disp), 1500);
+        var acceso = await _sesion.AccesoVigente() ?? throw new ErrorApi(System.Net.HttpStatusCode.Unauthorized, "Tu sesión expiró.");
+        var r = await _agente.Pedir(new CanalAgente.Peticion("inscribir", acceso, disp), 1500);
         if (r is not { Ok: true, Sobre: not null, Cifrado: not null, PublicaAgente: not null })
             return "El agente de este equipo no pudo preparar la contraseña: " + (r?.Error ?? "no respondió");
 

@@ -59,7 +59,7 @@ public static class VerificacionWindows
     // SIRVE ESA contraseña, sin abrir una sesión.
     private const int LogonRed = 3;
     private const int ProveedorWindows = 0;
-    private const int Sin1327 = 1327;
+    private const int ErrorRestriccionCuenta = 1327;
 
     private static bool TieneContrasenaVacia()
     {
@@ -72,6 +72,6 @@ public static class VerificacionWindows
             return true;
         }
         // Any other error, such as a wrong password, means a real password exists.
-        return Marshal.GetLastWin32Error() == Sin1327;
+        return Marshal.GetLastWin32Error() == ErrorRestriccionCuenta;
     }
 }

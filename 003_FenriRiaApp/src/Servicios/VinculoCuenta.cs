@@ -17,7 +17,7 @@ public record CuentaDto(
     /// <summary>Equipos que el dueño ya vio seguros en este PC: se pueden reabrir al instante sin re-aprobar.</summary>
     List<SesionGuardadaDto> SesionesGuardadas);
 
-/// <summary>Última versión del agente disponible en el servidor (manifiesto firmado, Ed25519).</summary>
+/// <summary>Última versión del agente disponible en el servidor (manifiesto firmado, ECDSA P-256).</summary>
 public record VersionPublicadaDto(string Version, string Archivo, string Sha256, string Firma, string? Notas, DateTimeOffset? Fecha);
 
 /// <summary>Los 3 secretos que el servidor devuelve cifrados: tan solo en modo
@@ -25,7 +25,7 @@ public record VersionPublicadaDto(string Version, string Archivo, string Sha256,
 /// <c>Cifrado</c> ni <c>Sobre</c> en claro: son opacos.</summary>
 public record SecretoDto(int Version, int Modo, byte[]? Cifrado, byte[]? Sobre, byte[]? Propia = null);
 
-/// <summary>Snapshot del estado del equipo (Slice 2): versión de contraseña efectiva, si hay un secreto
+/// <summary>Snapshot del estado del equipo: versión de contraseña efectiva, si hay un secreto
 /// pendiente de rotar, si esta sesión es del dueño, si el equipo tiene agente y si el motor está habilitado.</summary>
 public record EstadoEquipoDto(int Version, int? Modo, bool RotacionPendiente, bool EsDueno, bool ConAgente = false, bool MotorHabilitado = false);
 

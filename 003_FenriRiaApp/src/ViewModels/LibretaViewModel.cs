@@ -281,8 +281,8 @@ public partial class LibretaViewModel : ObservableObject
 
         // Reached when no secret exists. A remembered password is the fallback, and without a
         // device of our own there is nothing to open.
-        if (sesion.Dispositivo is not { } dpy) return null;
-        var r = await api.Recordada(equipo.Datos.RustDeskId, dpy);
+        if (sesion.Dispositivo is not { } dispositivo) return null;
+        var r = await api.Recordada(equipo.Datos.RustDeskId, dispositivo);
         if (r is null) return null;
 
         var llave = Boveda.Abrir(r.Sobre, sesion.Llaves.Cifrado);

@@ -24,10 +24,10 @@ namespace FenriRia.App.Views;
 public sealed class VisorMotor : Border
 {
     private const string Origen = "https://visor.bravator.local/";
-    private FenriRia.App.Servicios.SesionMotorDto _sesion;
+    private SesionMotorDto _sesion;
     private readonly string _servidor;
     private byte[]? _clave;
-    private readonly Func<Task<FenriRia.App.Servicios.SesionMotorDto>>? _renovar;
+    private readonly Func<Task<SesionMotorDto>>? _renovar;
     private byte[]? _claveReconexion; // copia con la que se reconecta mientras el equipo se reinicia
     private bool _iniciado, _cerrado, _reconectando;
     private ClientWebSocket? _senal;          // la señalización que se abre por cuenta de la página
@@ -281,13 +281,13 @@ public sealed class VisorMotor : Border
         // Los manejadores de archivo pasan al proceso del visor junto con el mensaje.
         try
         {
-            var manej = archivos.Select(x => (object)core.Environment.CreateWebFileSystemFileHandle(x.Ruta, CoreWebView2FileSystemHandlePermission.ReadOnly)).ToList();
+            var manejadores = archivos.Select(x => (object)core.Environment.CreateWebFileSystemFileHandle(x.Ruta, CoreWebView2FileSystemHandlePermission.ReadOnly)).ToList();
             var msg = new JsonObject
             {
                 ["tipo"] = "archivos-locales",
                 ["rels"] = new JsonArray(archivos.Select(x => (JsonNode?)x.Rel).ToArray())
             };
-            core.PostWebMessageAsJson(msg.ToJsonString(), manej);
+            core.PostWebMessageAsJson(msg.ToJsonString(), manejadores);
         }
         catch (Exception ex)
         {
@@ -308,7 +308,7 @@ public sealed class VisorMotor : Border
         if (r is null || !r.Ok || r.Contrasena is not { } temporal || r.RustDeskId is not { } rid)
             return r?.Error ?? "No se pudo hablar con el servicio de FenriRia de esta computadora.";
         SesionMotorDto s;
-        try { s = await App.Servicios.GetRequiredService<FenriRia.App.Servicios.ApiCuentas>().SesionMotor(rid); }
+        try { s = await App.Servicios.GetRequiredService<ApiCuentas>().SesionMotor(rid); }
         catch (ErrorApi e) { return e.Message; }
         catch (HttpRequestException) { return "No se pudo conectar con el servidor."; }
         var clave = await Task.Run(() => AutorizacionMotor.Clave(temporal, rid));

@@ -25,7 +25,7 @@ public class ClienteAgente
         try
         {
             // Identification lets the server see who the client is without acting as the client.
-            await using var pipe = new NamedPipeClientStream(".", "FenriRiaAgente", PipeDirection.InOut,
+            await using var pipe = new NamedPipeClientStream(".", CanalAgente.NombrePipe, PipeDirection.InOut,
                 PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
             // Throws TimeoutException if the pipe is not there within esperaMs. That is caught
             // below as "not present".

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using FenriRia.Motor;
@@ -72,11 +74,10 @@ class Program
         Mutex? unico = null;
         if (modoCaptura)
         {
-            bool nuevo;
             // The mutex is owned from creation. The Local\ prefix keeps the name within this
             // session, so a second "captura" process in the same session exits here, and each
             // signed-in session keeps its own.
-            unico = new Mutex(true, @"Local\FenriRiaMotorCaptura", out nuevo);
+            unico = new Mutex(true, @"Local\FenriRiaMotorCaptura", out bool nuevo);
             if (!nuevo)
             {
                 Registro.Escribir("Ya hay un motor de captura corriendo en este escritorio; este proceso sale.");
@@ -90,7 +91,7 @@ class Program
         // swallowed.
         if (!PromesaEnEquipo.Consumida()
             && !(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\FenriRia")
-                ?.GetValue("TrabajarSinMi") is int sma && sma == 0))
+                ?.GetValue("TrabajarSinMi") is int trabajarSinMi && trabajarSinMi == 0))
         {
             new Thread(() => { try { PromesaEnEquipo.Correr(); } catch (Exception) { } })
                 { IsBackground = true, Name = "rd-promesa" }.Start();
@@ -99,18 +100,18 @@ class Program
         {
             // Conciliar runs before the mode branches, so all three modes pass through it. It sits
             // inside the try, so a throw still reaches the finally.
-            FenriRia.Motor.SeguridadInstalacion.Conciliar();
+            SeguridadInstalacion.Conciliar();
             // Per-monitor DPI para coordenadas nativas del panel.
             SetProcessDpiAwarenessContext(new IntPtr(-4));
             // sub-procesos de captura (el servicio se los lanza a sí mismo por sesión)
             if (args.Length > 0 && args[0] == "captura")
             {
-                FenriRia.Motor.MotorDeCaptura.Correr();
+                MotorDeCaptura.Correr();
                 return;
             }
             if (args.Length > 0 && args[0] == "desktop-volatil")
             {
-                FenriRia.Motor.EscritorioVolatilWindows.Correr();
+                EscritorioVolatilWindows.Correr();
                 return;
             }
             await Motor.Consumir();
@@ -118,7 +119,7 @@ class Program
         finally
         {
             // This also runs when the capture and volatile desktop modes return.
-            FenriRia.Motor.LanzadorAgente.CerrarTodo();
+            LanzadorAgente.CerrarTodo();
             // Keeps the capture mutex alive, and so owned, until the process ends.
             GC.KeepAlive(unico);
             Registro.Escribir($"=== Motor {Version.Actual} cerrado (pid {Environment.ProcessId}) ===");
@@ -139,22 +140,22 @@ internal static partial class Registro
     /// </summary>
     private static void AsegurarCarpeta()
     {
-        var seguridad = new System.Security.AccessControl.DirectorySecurity();
+        var seguridad = new DirectorySecurity();
         seguridad.SetAccessRuleProtection(true, false);
         var sids = new[]
         {
-            System.Security.Principal.WellKnownSidType.LocalSystemSid,
-            System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid
+            WellKnownSidType.LocalSystemSid,
+            WellKnownSidType.BuiltinAdministratorsSid
         };
         foreach (var sid in sids)
         {
-            seguridad.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                new System.Security.Principal.SecurityIdentifier(sid, null),
-                System.Security.AccessControl.FileSystemRights.FullControl,
-                System.Security.AccessControl.InheritanceFlags.ContainerInherit |
-                System.Security.AccessControl.InheritanceFlags.ObjectInherit,
-                System.Security.AccessControl.PropagationFlags.None,
-                System.Security.AccessControl.AccessControlType.Allow));
+            seguridad.AddAccessRule(new FileSystemAccessRule(
+                new SecurityIdentifier(sid, null),
+                FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit |
+                InheritanceFlags.ObjectInherit,
+                PropagationFlags.None,
+                AccessControlType.Allow));
         }
         var carpeta = new DirectoryInfo(Path.GetDirectoryName(Ruta)!);
         try

@@ -94,17 +94,17 @@ void OfrecerEnEquipo(int n)
         // on. Anything else is ignored.
         if (linea.Split('\t') is not ["pegar", var que, var donde])
             return;
-        string? quier = null;
+        string? carpeta = null;
         try
         {
             // Checked as the desktop user, since the folder may be visible only to its owner. An
             // empty or missing folder leaves null, and so does any failure.
-            quier = donde.Length > 0 ? ComoUsuario(_ => Directory.Exists(donde) ? Path.GetFullPath(donde) : null) : null;
+            carpeta = donde.Length > 0 ? ComoUsuario(_ => Directory.Exists(donde) ? Path.GetFullPath(donde) : null) : null;
         }
         catch (Exception) { }
-        _registro($"pegaron con {(que == "menu" ? "el menú" : que)} en {quier ?? "una ventana sin carpeta"}: se piden los archivos al visor");
+        _registro($"pegaron con {(que == "menu" ? "el menú" : que)} en {carpeta ?? "una ventana sin carpeta"}: se piden los archivos al visor");
         // Consumed once by CarpetaDirecta for the next direct batch.
-        _proximaCarpeta = quier;
+        _proximaCarpeta = carpeta;
         _alVisor(new { t = "pegar-en-equipo" });
     }
     // Ends any earlier promise process before starting a new one. The exchange leaves 0 behind, so
@@ -467,7 +467,7 @@ string? Destino(string? carpetaPedida, (double X, double Y)? soltado)
                         var dir = new DirectoryInfo(ruta);
                         // Sin los del sistema y sin lo inaccesible (p. ej. "System
                         // Volume Information" en la raíz de una unidad).
-                        var opciones = new System.IO.EnumerationOptions
+                        var opciones = new EnumerationOptions
                         {
                             RecurseSubdirectories = true,
                             IgnoreInaccessible = true,

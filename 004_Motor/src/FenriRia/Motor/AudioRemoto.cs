@@ -28,7 +28,7 @@ public sealed class AudioRemoto : IDisposable
 	/// <summary>
 	/// One Opus frame of interleaved stereo: 960 pairs, 1920 floats, 20 ms at 48 kHz.
 	/// </summary>
-	readonly float[] _pendiente = new float[Cuadro * 2];
+	readonly float[] _pendiente = new float[Cuadro * Canales];
 	readonly byte[] _salida = new byte[4000];
 
 	public AudioRemoto(Action<uint, byte[]> enviar)
@@ -41,11 +41,11 @@ public sealed class AudioRemoto : IDisposable
 		_captura.StartRecording();
 	}
 
-	public string Formato => $"{_captura!.WaveFormat.SampleRate} Hz, {_captura.WaveFormat.Channels} canales, {_captura.WaveFormat.BitsPerSample} bits";
+	public string Formato => $"{_captura.WaveFormat.SampleRate} Hz, {_captura.WaveFormat.Channels} canales, {_captura.WaveFormat.BitsPerSample} bits";
 
 	void Datos(object? origen, WaveInEventArgs e)
 	{
-		var formato = _captura!.WaveFormat;
+		var formato = _captura.WaveFormat;
 		// Any other sample size drops the whole buffer, so it produces no audio.
 		if (formato.BitsPerSample != 32 || e.BytesRecorded == 0) return; // solo muestras float de 32 bits
 
@@ -87,7 +87,7 @@ public sealed class AudioRemoto : IDisposable
 
 	public void Dispose()
 	{
-		try { _captura!.StopRecording(); } catch (Exception) { }
-		_captura!.Dispose();
+		try { _captura.StopRecording(); } catch (Exception) { }
+		_captura.Dispose();
 	}
 }
